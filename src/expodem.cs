@@ -1,0 +1,6 @@
+namespace exportdemat
+{
+    public partial class expodem : BLL.BllDisposable
+    {
+    }
+}
