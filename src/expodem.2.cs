@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Windows.Forms;
 using Oracle.ManagedDataAccess.Client;
 using BLL;
 using System.Text.RegularExpressions;
@@ -12,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace exportdemat
 {
-    public class expodem : BllDisposable
+    public partial class expodem : BllDisposable
     {
         //Cdsl Export Files
         public DataTable CdslPledgeExport(int tnEntireseries, long tnStartserialno, long tnEndserialno, int tnTransnet, Ldcommon.ldclasslibrary loLdcommon, string tcFilePath, DateTime tdExecutiondate, int tnDirectexport, string tcExchangecode, string tcExchangeoperation, string tcBackend, LdAddon.ldclasslibrary loLdAddon, string tcPledgordpid, out DataTable tblOutExportpledge, int tnEncryptedfile, string tcDdpiPoaid, string  tcDdpiPoacode, int tnUseAgreementnumber, int tnCommonfileformat)

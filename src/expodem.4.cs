@@ -81,8 +81,8 @@ public partial class expodem : BLL.BllDisposable
             DataTable tblOutFile = new DataTable();
             string lcFilename = "select * from objectexchangecode where exchangecode = '" + Convert.ToString(tcExchangecode).Replace("'", "''") + "' and financialyear = '" + Convert.ToString(loLdcommon.gcFinancialyear).Replace("'", "''") + "' ";
             tblOutFile = loLdAddon.getExchangeparameter(1, 1, lcFilename, "", tcBackend, "exportpledge", tcExchangecode, tcExchangeoperation, loLdcommon);
-            // Helper calls report success with a message that begins with "00".
-            if (loLdcommon.gcErrormessage.Substring(0, 2) != "00")
+            // Helper calls report success with a message that begins with "OK".
+            if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
             {
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                     loLdcommon.gcConn.Close();
@@ -217,7 +217,7 @@ public partial class expodem : BLL.BllDisposable
                 {
                     int recordno = 1;
                     DataTable tblpickepbatch = loLdAddon.getslipbook(1, 1, "", "select * from pickingbtchnobook where exchangecode = '" + Convert.ToString(tcExchangecode).Replace("'", "''") + "'", "", loLdcommon);
-                    if (loLdcommon.gcErrormessage.Substring(0, 2) != "00")
+                    if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                     {
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                             loLdcommon.gcConn.Close();

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
 using System.Reflection;
-using initconnect;
 using System.IO;
 using System.Collections.Generic;
 

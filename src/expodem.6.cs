@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
 using System.IO;
-using initconnect;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using BLL;
@@ -12,7 +11,7 @@ namespace exportdemat
     /// <summary>
     /// Exports pending pledge instructions to fixed-width batch files for the depository.
     /// </summary>
-    public class expodem : BLL.BllDisposable
+    public partial class expodem : BLL.BllDisposable
     {
         /// <summary>
         /// Returns a table with one row per written file (column ExportedFile), or null on any
