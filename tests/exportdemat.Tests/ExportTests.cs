@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using exportdemat;
 using Oracle.ManagedDataAccess.Client;
 using Xunit;
 
