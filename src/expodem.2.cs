@@ -90,6 +90,7 @@ namespace exportdemat
                 lcSql = $"SELECT cCtclid FROM {loLdcommon.gcAccmaster} {tcBackend}";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.Fill(loDtusime);
+                loDtusime.Columns.Add("I_FILENAME", typeof(string));
 
                 var loDtpledge = new DataTable();
 
@@ -115,10 +116,13 @@ namespace exportdemat
                 lcSql += $",RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid1,' '),8,' ') AS PLEDDPIPOAID1 ";
                 lcSql += $",RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid2,' '),8,' ') AS PLEDDPIPOAID2 ";
 
-                lcSql += $",to_char(sysdate, 'DD/MM/YYYY') AS SYSDATE,DD_PLDG_MSTR.C_PLDGID,DD_PLDG_MSTR.ISIN_CD,DD_PLDG_MSTR.TYP_SCTN,DD_PLDG_MSTR.C_PLDGTYP,DD_PLDG_MSTR.A_LCKUNLCK,DD_PLDG_MSTR.C_AUTOMAN,DD_PLDG_MSTR.C_CMPFLG,DD_PLDG_MSTR.C_TRNTYPE,DD_PLDG_MSTR.MKT_CD,DD_PLDG_MSTR.MKT_CD_RMKS,DD_PLDG_MSTR.SCHM_ID,DD_PLDG_MSTR.SCHM_PERC,DD_PLDG_MSTR.NAV_AMT,DD_PLDG_MSTR.PAGMT_ID,DD_PLDG_MSTR.N_DIS_ID ";
+                lcSql += $",to_char(sysdate, 'DD/MM/YYYY') AS C_SYSDATE,DD_PLDG_MSTR.C_PLDGID,DD_PLDG_MSTR.ISIN_CD,DD_PLDG_MSTR.TYP_SCTN,DD_PLDG_MSTR.C_PLDGTYP,DD_PLDG_MSTR.A_LCKUNLCK,DD_PLDG_MSTR.C_AUTOMAN,DD_PLDG_MSTR.C_CMPFLG,DD_PLDG_MSTR.C_TRNTYPE,DD_PLDG_MSTR.MKT_CD,DD_PLDG_MSTR.MKT_CD_RMKS,DD_PLDG_MSTR.SCHM_ID,DD_PLDG_MSTR.SCHM_PERC,DD_PLDG_MSTR.NAV_AMT,DD_PLDG_MSTR.PAGMT_ID,DD_PLDG_MSTR.N_DIS_ID ";
                 lcSql += $" ,RPAD(NVL(DD_PLDG_MSTR.CLPCH2_CODE,' '),15,' ') AS CLPCH2_CODE ";
+                lcSql += " ,DD_PLDG_MSTR.EXECUTIONID,DD_PLDG_MSTR.SERIALNO,COUNT(*) OVER (PARTITION BY DD_PLDG_MSTR.EXECUTIONID) AS RUNNINGCOUNT,DD_PLDG_MSTR.EXECUTIONDATE,DD_PLDG_MSTR.C_OFFICECODE,DD_PLDG_MSTR.N_TRNNO,NVL(DD_PLDG_MSTR.N_PSN_NUM,0) AS N_PSN_NUM ";
+                lcSql += " ,RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid3,' '),8,' ') AS PLEDDPIPOAID3,RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid4,' '),8,' ') AS PLEDDPIPOAID4,RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid5,' '),8,' ') AS PLEDDPIPOAID5,RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid6,' '),8,' ') AS PLEDDPIPOAID6,RPAD(NVL(DD_PLDG_MSTR.plepoa.c_ddpiid7,' '),8,' ') AS PLEDDPIPOAID7 ";
+                lcSql += " ,DD_PLDG_MSTR.C_CNTR_NO,DD_PLDG_MSTR.C_IN_CONT_NO,DD_PLDG_MSTR.C_DDPIPANNO,DD_PLDG_MSTR.CERTIFICATE_NO,DD_PLDG_MSTR.C_INTR_CODE,DD_PLDG_MSTR.CERTI_FLAG,DD_PLDG_MSTR.C_MAKING_DEPOSITORY,DD_PLDG_MSTR.DEMAT_PLEDGE,DD_PLDG_MSTR.EXE_MODE,DD_PLDG_MSTR.C_POOL_ACCTNO,DD_PLDG_MSTR.AGREEMENTNUMBER ";
 
-                lcSql += " FROM [DDATA].dd_pldg_mstr_vw dd_pldg_mstr ";
+                lcSql += " FROM DDATA.dd_pldg_mstr_vw dd_pldg_mstr ";
                 lcSql += "WHERE dd_pldg_mstr.n_trnsnet IN (" + tnTransnet + ")";
                 lcSql = lcSql + " AND dd_pldg_mstr.c_pldgid IN (:pPledgordpid)";
 
@@ -131,6 +135,9 @@ namespace exportdemat
                 lcSql = lcSql + "dd_pldg_mstr.c_pldgid, dd_pldg_mstr.n_trnsnet, rpad(dd_pldg_mstr.is_in_id, 11,' '), dd_pldg_mstr.c_trntype, dd_pldg_mstr.n_trnno, RPAD(DD_PLDG_MSTR.ISIN_CD,16, ' '), LPAD(DD_PLDG_MSTR.N_QTY, 20, '0'),TO_CHAR (DD_PLDG_MSTR.D_TRNPLDGDT,'DDMMYY'),";
                 lcSql += $"RPAD(NVL(C_NOTAG_RMKS, ' '), 3, ' '), RPAD(NVL(C_CXTYPSH2_NCX, ' '), 15, ' '), dd_pldg_mstr.pldgacct.c_poaid, dd_pldg_mstr.pleacct.c_poaid, dd_pldg_mstr.plepoa.c_ddpiid1, dd_pldg_mstr.plepoa.c_ddpiid2,";
                 lcSql += $"NVL(DD_PLDG_MSTR.C_PLDGTYP,' '),DD_PLDG_MSTR.MKT_CD_RMKS,NVL(DD_PLDG_MSTR.MKT_CD,' '),DD_PLDG_MSTR.SCHM_ID,NVL(DD_PLDG_MSTR.PAGMT_ID,' '),RPAD(DD_PLDG_MSTR.CMBPCH2_CODE,15, ' '), RPAD(DD_PLDG_MSTR.TACCT_CD,10, ' '), LPAD(DD_PLDG_MSTR.TACCT_QTY,15,'0'),DD_PLDG_MSTR.KRA_ID,NVL(DD_PLDG_MSTR.PPLPCH2_CODE,' '),DD_PLDG_MSTR.C_PLDGID,DD_PLDG_MSTR.ISIN_CD,DD_PLDG_MSTR.TYP_SCTN,DD_PLDG_MSTR.A_LCKUNLCK,DD_PLDG_MSTR.C_AUTOMAN,DD_PLDG_MSTR.C_CMPFLG,DD_PLDG_MSTR.C_TRNTYPE,BCLASS,RPAD(NVL(DD_PLDG_MSTR.CLPCH2_CODE,' '),15,' ')";
+                lcSql += ",DD_PLDG_MSTR.N_QTY,DD_PLDG_MSTR.C_PLDGTYP,DD_PLDG_MSTR.MKT_CD,DD_PLDG_MSTR.SCHM_PERC,DD_PLDG_MSTR.NAV_AMT,DD_PLDG_MSTR.PAGMT_ID,DD_PLDG_MSTR.N_DIS_ID";
+                lcSql += ",DD_PLDG_MSTR.EXECUTIONID,DD_PLDG_MSTR.SERIALNO,DD_PLDG_MSTR.EXECUTIONDATE,DD_PLDG_MSTR.C_OFFICECODE,DD_PLDG_MSTR.N_PSN_NUM,DD_PLDG_MSTR.plepoa.c_ddpiid3,DD_PLDG_MSTR.plepoa.c_ddpiid4,DD_PLDG_MSTR.plepoa.c_ddpiid5,DD_PLDG_MSTR.plepoa.c_ddpiid6,DD_PLDG_MSTR.plepoa.c_ddpiid7";
+                lcSql += ",DD_PLDG_MSTR.C_CNTR_NO,DD_PLDG_MSTR.C_IN_CONT_NO,DD_PLDG_MSTR.C_DDPIPANNO,DD_PLDG_MSTR.CERTIFICATE_NO,DD_PLDG_MSTR.C_INTR_CODE,DD_PLDG_MSTR.CERTI_FLAG,DD_PLDG_MSTR.C_MAKING_DEPOSITORY,DD_PLDG_MSTR.DEMAT_PLEDGE,DD_PLDG_MSTR.EXE_MODE,DD_PLDG_MSTR.C_POOL_ACCTNO,DD_PLDG_MSTR.AGREEMENTNUMBER";
                 lcSql = lcSql + " ORDER BY dd_pldg_mstr.c_pldgid, dd_pldg_mstr.n_trnno";
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
@@ -268,13 +275,13 @@ namespace exportdemat
 
                     var lnRecordcount = loDtpledge.Rows.Count;
                     var execcount = 0;
-                    var lcPrevexecid = -1;
+                    long lcPrevexecid = -1;
                     var lnCounter = 0;
 
                     var lnDekcount = 1;
                     for (int i = 0; i <= loDtpledge.Rows.Count - 1; i++)
                     {
-                        if (lcPrevexecid != -1 && lcPrevexecid != Convert.ToInt16(loDtpledge.Rows[i][0]) || lnCounter == 9000)
+                        if (lcPrevexecid != -1 && lcPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]) || lnCounter == 9000)
                         {
                             if ((tfwrite) != null)
                             {
@@ -342,12 +349,12 @@ namespace exportdemat
                             lnDekfilerecord = lnDekfilerecord - lnCounter;
                             lnCounter = 0;
 
-                            if (lcPrevexecid != Convert.ToInt16(loDtpledge.Rows[i][0]))
+                            if (lcPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]))
                             {
                                 lnDekfilerecord = Convert.ToInt32(loDtpledge.Rows[i]["RUNNINGCOUNT"]);
                                 if (Convert.ToInt32(loDtpledge.Rows[i]["RUNNINGCOUNT"]) > 9000)
                                 {
-                                    lcSer = Convert.ToInt32(6777777).ToString().Trim().PadLeft(6, '0');
+                                    lcSer = Convert.ToInt32(9000).ToString().Trim().PadLeft(6, '0');
                                 }
                                 else
                                 {
@@ -356,7 +363,7 @@ namespace exportdemat
                             }
                             else if (lnDekfilerecord > 9000)
                             {
-                                lcSer = Convert.ToInt32(6777777).ToString().Trim().PadLeft(6, '0');
+                                lcSer = Convert.ToInt32(9000).ToString().Trim().PadLeft(6, '0');
                             }
                             else
                             {
@@ -380,8 +387,8 @@ namespace exportdemat
                             }
                         }
 
-                        lcPrevexecid = Convert.ToInt16(loDtpledge.Rows[i][0]);
-                        var sBrcode = Convert.ToString(loDtpledge.Rows[0]["C_OFFICECODE"]).PadRight(8, ' ');
+                        lcPrevexecid = Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]);
+                        var sBrcode = Convert.ToString(loDtpledge.Rows[i]["C_OFFICECODE"]).PadRight(8, ' ');
                         var dQty = string.Format("{0:0.00}", Convert.ToDouble(loDtpledge.Rows[i]["N_QTY"])).Trim();
                         var sIsinid = loDtpledge.Rows[i]["ISIN_CD"].ToString().Trim().PadRight(16, ' ');
 
@@ -428,7 +435,7 @@ namespace exportdemat
                                       Convert.ToString(loDtpledge.Rows[i]["C_POOL_ACCTNO"]) +
                                       Convert.ToString(DateTime.Now.ToString("dd/MM/yyyy") + "" + Environment.NewLine));
                             }
-                            else if (Convert.ToInt16(loDtpledge.Rows[i]["N_TRANSNET"]) == 0)
+                            else if (Convert.ToInt16(loDtpledge.Rows[i]["N_TRNSNET"]) == 0)
                             {
                                 tfwrite.Write(@"REM" +
                                  Convert.ToString(loDtpledge.Rows[i]["PSNACNO"]) +
@@ -491,23 +498,23 @@ namespace exportdemat
 
                     var lcExecutionid = new OracleParameter("lcExecutionid", OracleDbType.NChar);
                     var lcSerialno = new OracleParameter("lcSerialno", OracleDbType.NChar);
-                    var ldExecutiondate = new OracleParameter("ldExecutiondate", OracleDbType.NChar);
+                    var ldExecutiondate = new OracleParameter("ldExecutiondate", OracleDbType.Date);
 
-                    lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}'";
+                    lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}' AND EXECUTIONID=:lcExecutionid AND SERIALNO=:lcSerialno";
                     loOraclecmd.CommandText = lcSql;
                     loOraclecmd.ArrayBindCount = Convert.ToInt32(lnExecutionids.Count);
                     loOraclecmd.Parameters.Clear();
-                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = pclexecid.ToArray();
+                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
                     loOraclecmd.Parameters.Add(lcExecutionid).Value = lnExecutionids.ToArray();
                     loOraclecmd.Parameters.Add(lcSerialno).Value = lnSerialnos.ToArray();
 
                     Int32 lnUpdatedrows = loOraclecmd.ExecuteNonQuery();
 
-                    lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}'";
+                    lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}' AND EXECUTIONID=:lcExecutionid AND SERIALNO=:lcSerialno";
                     loOraclecmd.CommandText = lcSql;
                     loOraclecmd.ArrayBindCount = Convert.ToInt32(lnExecutionids.Count);
                     loOraclecmd.Parameters.Clear();
-                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = pclexecid.ToArray();
+                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
                     loOraclecmd.Parameters.Add(lcExecutionid).Value = lnExecutionids.ToArray();
                     loOraclecmd.Parameters.Add(lcSerialno).Value = lnSerialnos.ToArray();
 
@@ -559,7 +566,7 @@ namespace exportdemat
                 {
                     if (Regex.Match(loError.StackTrace, @"\.cs").Index > 0)
                     {
-                        lcLineno = Convert.ToInt32(loError.StackTrace.Substring(loError.StackTrace.IndexOf(":line") + 6));
+                        int.TryParse(Regex.Match(loError.StackTrace, @":line (\d+)").Groups[1].Value, out lcLineno);
                     }
                 }
                 loLdcommon.gcErrormessage = "CDSL Pledge Dek Export : " + loError.Message + Environment.NewLine + $"Error in Function: {MethodInfo.GetCurrentMethod().Name}" + $" (Line No: {lcLineno})";
@@ -583,7 +590,7 @@ namespace exportdemat
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

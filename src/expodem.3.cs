@@ -131,6 +131,7 @@ namespace exportdemat
 				lcstring = "SELECT RTRIM(EMAILID) EMAILID FROM  DEFAULTMAILID WHERE DEFAULTTYPE='1'";
 				loLdcommon.moDataadapter = new OracleDataAdapter(lcstring, loLdcommon.gcConn);
 				loLdcommon.moDataadapter.Fill(tblfilemailid);
+				tblfilemailid.Columns.Add("FILENAME", typeof(string));
 
 				tblDataTable = new DataTable();
 				lcstring = string.Empty;
@@ -573,9 +574,9 @@ namespace exportdemat
 					i = i + 1;
 				}
 
-				// This repeats the close and statistics call even when the query returned no rows.
-				// In that case it targets the writer and file left over from the previous section.
-				if (objStreamWriter != null)
+				// With no rows in this section, the writer and file left over from the previous
+				// section were already closed and counted.
+				if (objStreamWriter != null && count > 0)
 				{
 					objStreamWriter.Close();
 					loLdcommon.setUserImportFilesstat(tdExecutiondate, StringTable.Get(178731), lcExportfile, tcExchangecode, "", 0, count, i, new FileInfo(lcExportfile).Length, File.GetLastWriteTime(lcExportfile), 0, 0);
@@ -671,7 +672,7 @@ namespace exportdemat
 					i = i + 1;
 				}
 
-				if (objStreamWriter != null)
+				if (objStreamWriter != null && count > 0)
 				{
 					objStreamWriter.Close();
 					loLdcommon.setUserImportFilesstat(tdExecutiondate, StringTable.Get(178731), lcExportfile, tcExchangecode, "", 0, count, i, new FileInfo(lcExportfile).Length, File.GetLastWriteTime(lcExportfile), 0, 0);
@@ -799,10 +800,9 @@ namespace exportdemat
 				{
 					if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, StringTable.Get(52324)).Index > 0)
 					{
-						// This assumes the line number sits six characters after the first ": " in
-						// the stack trace. If the text does not parse, Convert throws from inside
-						// this catch block.
-						lnErrorLineNo = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(": ", 0) + 6));
+						// The line number is the digits after the first ":line "; it stays 0 when
+						// there are none.
+						int.TryParse(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, @":line (\d+)").Groups[1].Value, out lnErrorLineNo);
 					}
 				}
 
@@ -833,6 +833,7 @@ namespace exportdemat
 			}
 			finally
 			{
+				objOleDBCommand?.Dispose();
 				loLdcommon.moDataadapter?.Dispose();
 				loLdcommon.moDataadapter = null;
 				loLdcommon.gcConn?.Dispose();
