@@ -137,6 +137,10 @@ public partial class expodem : BLL.BllDisposable
                 " pcu.dami, pcu.sgbv, pcu.dphmt, ";
             tcSql = tcSql +
                " obe.pledgeeworkflow, pcu.cldpm ";
+            tcSql = tcSql +
+               ", pcu.achn, pcu.clmeref, pcu.cozm, pcu.cpid, pcu.dbid, pcu.feval, pcu.hvnr, pcu.tavi, pcu.tmemf ";
+            tcSql = tcSql +
+               ", obe.custcntctid, obe.custodianflag, obe.earmarkingremarks, obe.eventnumber, obe.isin, obe.transId ";
 
             tcSql = tcSql +
                " from objectexchangecode obe, membermaster mem, pledgemaster pcu ";
@@ -196,10 +200,8 @@ public partial class expodem : BLL.BllDisposable
                 for (int irow = 0; irow <= tnOutPutTable.Rows.Count - 1; irow++)
                 {
                     // These three lists are filled in the same row order and later array-bound
-                    // together, so they must always have equal length. Note that the list named
-                    // for exchange code actually holds executiondate, which is what the status
-                    // update binds as :exchangecode.
-                    tnExchangecode.Add(Convert.ToInt64(tnOutPutTable.Rows[irow]["executiondate"]));
+                    // together, so they must always have equal length.
+                    tnExchangecode.Add(Convert.ToInt64(tnOutPutTable.Rows[irow]["exchangecode"]));
                     tnObjectserialnumber.Add(Convert.ToInt64(tnOutPutTable.Rows[irow]["instructionserialnumber"]));
                     tnRowTot = tnRowTot + 1;
                     // The value kept after the loop is the one from the last row. Its characters
@@ -248,6 +250,7 @@ public partial class expodem : BLL.BllDisposable
                     cmd.CommandText = "update pickingbtchnobook set pickingnumber = :pickingnumber ";
                     cmd.CommandText = cmd.CommandText + " where firmnumber = :firmnumber and exchangecode = :exchangecode ";
                     cmd.CommandText = cmd.CommandText + " and lefthandside = :lefthandside ";
+                    cmd.CommandText = cmd.CommandText + " and exchange = :exchange and segment = :segment ";
                     cmd.Parameters.Add("pickingnumber", Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]));
 
                     OracleParameter loOraparamfirmnumber = cmd.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
@@ -257,6 +260,7 @@ public partial class expodem : BLL.BllDisposable
                     OracleParameter loOraparamSegment = cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
                     int ExecuteNonQuery = cmd.ExecuteNonQuery();
                     transaction.Commit();
+                    transaction = null;
 
                     cmd.Parameters.Clear();
                     string tcBatchfileName = string.Empty;
@@ -419,6 +423,7 @@ public partial class expodem : BLL.BllDisposable
                             cmd.CommandText = "update pickingbtchnobook set pickingnumber = :pickingnumber ";
                             cmd.CommandText = cmd.CommandText + " where firmnumber = :firmnumber and exchangecode = :exchangecode ";
                             cmd.CommandText = cmd.CommandText + " and lefthandside = :lefthandside ";
+                            cmd.CommandText = cmd.CommandText + " and exchange = :exchange and segment = :segment ";
                             // The parameters must be cleared before re-adding them, because the
                             // same command object is reused for every batch.
                             cmd.Parameters.Clear();
@@ -430,6 +435,7 @@ public partial class expodem : BLL.BllDisposable
                             loOraparamSegment = cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
                             ExecuteNonQuery = cmd.ExecuteNonQuery();
                             transaction.Commit();
+                            transaction = null;
 
                             cmd.Parameters.Clear();
 

@@ -91,6 +91,7 @@ namespace exportdemat
                 pcSqlstring = "Select count(*) as count from securitypledgedetail";
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSqlstring, loLdcommon.gcConn);
                 int mnCount = loLdcommon.moDataadapter.Fill(pldtblcount);
+                pldtblcount.Columns.Add("filepath", typeof(string));
                 DataTable pldtblexportpledge;
                 pldtblexportpledge = new System.Data.DataTable();
                 pcSqlstring = String.Empty;
@@ -118,6 +119,7 @@ namespace exportdemat
                 pcSqlstring += " exportslip.internalrefdocno Internalrefdocno,";
                 pcSqlstring += " exportslip.partybenposid Partybenposid,";
                 pcSqlstring += " exportslip.trastype Trastype";
+                pcSqlstring += ", exportslip.isinternal IsInternal";
                 pcSqlstring += ",'' as strFiller01,'' as strFiller02,'' as strFiller03,'' as strFiller04,'' as strFiller05";
                 pcSqlstring += ",'' as strFiller06,'' as strFiller07,'' as strFiller08,'' as strFiller09,'' as strFiller10, 0 as strFiller11 ";
 
@@ -221,15 +223,17 @@ namespace exportdemat
                     loUcmdCn.CommandText = "Update slipbookmaster set exportfileid = :exportfileid";
                     loUcmdCn.CommandText += " where slipbookcode = :slipbookcode";
                     loUcmdCn.CommandText += " and finyear = :finyear";
+                    loUcmdCn.CommandText += " and slipbookid = :slipbookid and slipprefix = :slipprefix and lastslipno = :lastslipno";
 
                     OracleParameter vnExportfileid = loUcmdCn.Parameters.Add("exportfileid", Convert.ToInt32(dltSlip.Rows[0]["exportfileid"]));
-                    OracleParameter vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", loLdcommon.gcFirmnumber);
+                    OracleParameter vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", tcExchangecode);
                     OracleParameter vcFinyear = loUcmdCn.Parameters.Add("finyear", dltSlip.Rows[0]["finyear"]);
                     OracleParameter vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                     OracleParameter vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                     OracleParameter vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
                     int mnResult = loUcmdCn.ExecuteNonQuery();
                     loUTran.Commit();
+                    loUTran = null;
                     loUcmdCn.Parameters.Clear();
 
                     if (tnCommonfileformat == 0)
@@ -317,15 +321,17 @@ namespace exportdemat
                                 loUcmdCn.CommandText = "Update slipbookmaster set exportfileid = :exportfileid";
                                 loUcmdCn.CommandText += " where slipbookcode = :slipbookcode";
                                 loUcmdCn.CommandText += " and finyear = :finyear";
+                                loUcmdCn.CommandText += " and slipbookid = :slipbookid and slipprefix = :slipprefix and lastslipno = :lastslipno";
                                 loUcmdCn.Parameters.Clear();
                                 vnExportfileid = loUcmdCn.Parameters.Add("exportfileid", Convert.ToInt32(dltSlip.Rows[0]["exportfileid"]));
-                                vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", loLdcommon.gcFirmnumber);
+                                vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", tcExchangecode);
                                 vcFinyear = loUcmdCn.Parameters.Add("finyear", dltSlip.Rows[0]["finyear"]);
                                 vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                                 vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                                 vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
                                 mnResult = loUcmdCn.ExecuteNonQuery();
                                 loUTran.Commit();
+                                loUTran = null;
                                 loUcmdCn.Parameters.Clear();
                                 if (tnCommonfileformat == 0)
                                 {
@@ -372,7 +378,7 @@ namespace exportdemat
 
                             mcInstslipnochar = Convert.ToString(pldtblfiles.Rows[0]["IEX"]).PadRight(8, ' ');
                             ccErrormessage = pldtblexportpledge.Rows[i]["slipno"].ToString().Trim().PadLeft(14, '0');
-                            tnSlipserial.Add(mnExportFolderno);
+                            tnSlipserial.Add(Convert.ToInt64(pldtblexportpledge.Rows[i]["Slipserial"]));
 
                             loQty = Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]) * 1000;
                             lcErrormessage = loQty.ToString().Trim();
@@ -380,11 +386,11 @@ namespace exportdemat
 
                             if (tnCommonfileformat == 0)
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "TIO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["fromDP"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + ccErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + (tnUseAgreementnumber == 0 ? "".PadLeft(35, ' ') : Convert.ToString(pldtblexportpledge.Rows[i]["Internalrefdocno"]).Trim().PadRight(35, ' ')) + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "I" + "".PadRight(398, ' '));
+                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "TIO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + ccErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + (tnUseAgreementnumber == 0 ? "".PadLeft(35, ' ') : Convert.ToString(pldtblexportpledge.Rows[i]["Internalrefdocno"]).Trim().PadRight(35, ' ')) + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "I" + "".PadRight(398, ' '));
                             }
                             else
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["fromDP"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + ccErrormessage);
+                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + ccErrormessage);
                             }
 
 
@@ -459,9 +465,10 @@ namespace exportdemat
                     loUcmdCn.CommandText = "Update slipbookmaster set exportfileid = :exportfileid";
                     loUcmdCn.CommandText += " where slipbookcode = :slipbookcode";
                     loUcmdCn.CommandText += " and finyear = :finyear";
+                    loUcmdCn.CommandText += " and slipbookid = :slipbookid and slipprefix = :slipprefix and lastslipno = :lastslipno";
                     loUcmdCn.Parameters.Clear();
                     OracleParameter vnExportfileid = loUcmdCn.Parameters.Add("exportfileid", Convert.ToInt32(dltSlip.Rows[0]["exportfileid"]));
-                    OracleParameter vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", loLdcommon.gcFirmnumber);
+                    OracleParameter vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", tcExchangecode);
                     OracleParameter vcFinyear = loUcmdCn.Parameters.Add("finyear", dltSlip.Rows[0]["finyear"]);
                     OracleParameter vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                     OracleParameter vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
@@ -469,6 +476,7 @@ namespace exportdemat
 
                     int mnResult = loUcmdCn.ExecuteNonQuery();
                     loUTran.Commit();
+                    loUTran = null;
                     loUcmdCn.Parameters.Clear();
                     if (tnCommonfileformat == 0)
                     {
@@ -554,15 +562,17 @@ namespace exportdemat
                                 loUcmdCn.CommandText = "Update slipbookmaster set exportfileid = :exportfileid";
                                 loUcmdCn.CommandText += " where slipbookcode = :slipbookcode";
                                 loUcmdCn.CommandText += " and finyear = :finyear";
+                                loUcmdCn.CommandText += " and slipbookid = :slipbookid and slipprefix = :slipprefix and lastslipno = :lastslipno";
                                 loUcmdCn.Parameters.Clear();
                                 vnExportfileid = loUcmdCn.Parameters.Add("exportfileid", Convert.ToInt32(dltSlip.Rows[0]["exportfileid"]));
-                                vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", loLdcommon.gcFirmnumber);
+                                vcSlipbookcode = loUcmdCn.Parameters.Add("slipbookcode", tcExchangecode);
                                 vcFinyear = loUcmdCn.Parameters.Add("finyear", dltSlip.Rows[0]["finyear"]);
                                 vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                                 vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                                 vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
                                 mnResult = loUcmdCn.ExecuteNonQuery();
                                 loUTran.Commit();
+                                loUTran = null;
                                 loUcmdCn.Parameters.Clear();
                                 if (tnCommonfileformat == 0)
                                 {
@@ -609,18 +619,18 @@ namespace exportdemat
 
                             mcInstslipnochar = Convert.ToString(pldtblfiles.Rows[0]["IEX"]).PadRight(8, ' ');
                             tcErrormessage = Convert.ToString(pldtblexportpledge.Rows[i]["slipno"]).Trim().PadLeft(14, '0');
-                            tnSlipserial.Add(mnExportFolderno);
+                            tnSlipserial.Add(Convert.ToInt64(pldtblexportpledge.Rows[i]["Slipserial"]));
 
                             loQty = Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]) * 1000;
                             lcErrormessage = loQty.ToString().Trim();
                             lcErrormessage = lcErrormessage.PadLeft(18, '0');
                             if (tnCommonfileformat == 0)
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "PNO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["fromDP"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + tcErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + "".PadLeft(35, ' ') + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "B" + "".PadRight(398, ' '));
+                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "PNO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + tcErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + "".PadLeft(35, ' ') + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "B" + "".PadRight(398, ' '));
                             }
                             else
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["fromDP"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + tcErrormessage);
+                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + tcErrormessage);
                             }
 
                             mnGQty += Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]);
@@ -716,7 +726,7 @@ namespace exportdemat
                 pcSqlstring = string.Empty;
                 for (int i = 0; i <= pldtblresult.Rows.Count - 1; i++)
                 {
-                    if (pcSqlstring != Convert.ToString(pldtblresult.Rows[i]["trastype"]))
+                    if (pcSqlstring != Convert.ToString(pldtblresult.Rows[i]["Exportslip_27"]))
                     {
                         if (string.IsNullOrEmpty(pcSqlstring) == false)
                         {
@@ -727,7 +737,7 @@ namespace exportdemat
 
 
 
-                        pcSqlstring = Convert.ToString(pldtblresult.Rows[i]["trastype"]);
+                        pcSqlstring = Convert.ToString(pldtblresult.Rows[i]["Exportslip_27"]);
                         if (tnGrosslevelRRQ == 1)
                             lcFilename = lcExportpath + "N" + pcSqlstring + "A" + tdExecutiondate.ToString("ddMMyyyy") + ".csv";
                         else
@@ -751,11 +761,11 @@ namespace exportdemat
                     }
                     if (tnGrosslevelRRQ == 1)
                     {
-                        loSw.WriteLine(Convert.ToString(pldtblresult.Rows[i]["trastype"]) + "," + (Convert.ToString(pldtblresult.Rows[i]["trastype"]) == "noc" ? Convert.ToString(pldtblfiles.Rows[0]["exchangecode"]).Trim() : Convert.ToString(pldtblfiles.Rows[0]["dpid"]).Trim()) + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_45"]) + "," + Convert.ToString(pldtblresult.Rows[i]["isin"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_47"]) + "," + tdExecutiondate.ToString("dd/MM/yyyy") + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_10"]));
+                        loSw.WriteLine(Convert.ToString(pldtblresult.Rows[i]["Exportslip_27"]) + "," + (Convert.ToString(pldtblresult.Rows[i]["Exportslip_27"]) == "noc" ? Convert.ToString(pldtblfiles.Rows[0]["exchangecode"]).Trim() : Convert.ToString(pldtblfiles.Rows[0]["dpid"]).Trim()) + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_45"]) + "," + Convert.ToString(pldtblresult.Rows[i]["isin"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_47"]) + "," + tdExecutiondate.ToString("dd/MM/yyyy") + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_10"]));
                     }
                     else
                     {
-                        loSw.WriteLine(Convert.ToString(pldtblresult.Rows[i]["trastype"]) + "," + Convert.ToString(pldtblfiles.Rows[0]["dpid"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_45"]) + "," + Convert.ToString(pldtblresult.Rows[i]["isin"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_47"]) + "," + tdExecutiondate.ToString("dd/MM/yyyy") + "," + Convert.ToString(pldtblresult.Rows[i]["strFiller13"]));
+                        loSw.WriteLine(Convert.ToString(pldtblresult.Rows[i]["Exportslip_27"]) + "," + Convert.ToString(pldtblfiles.Rows[0]["dpid"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_45"]) + "," + Convert.ToString(pldtblresult.Rows[i]["isin"]).Trim() + "," + Convert.ToString(pldtblresult.Rows[i]["exportslip_47"]) + "," + tdExecutiondate.ToString("dd/MM/yyyy") + "," + Convert.ToString(pldtblresult.Rows[i]["strFiller13"]));
                     }
                     mnExportedslipcount++;
                 }
@@ -775,6 +785,7 @@ namespace exportdemat
                 pcSqlstring += " Exportslip.trastype Exportslip_37,";
                 pcSqlstring += " Exportslip.id Exportslip_54,";
                 pcSqlstring += " Scripmaster.scripcd as scripcd,";
+                pcSqlstring += " Exportslip.tobenposid Tobenposid,Exportslip.isin Isin,Exportslip.qty Qty,";
                 pcSqlstring += " Exportslip.downloadafter Exportslip_55,Exportslip.compcode Exportslip_49";
                 pcSqlstring += " from Exportslip ";
                 pcSqlstring += " left outer join scripmaster on exportslip.isin =scripmaster.isin ";
@@ -792,7 +803,7 @@ namespace exportdemat
                 pcSqlstring = string.Empty;
                 for (int i = 0; i <= pldtblresult.Rows.Count - 1; i++)
                 {
-                    if (pcSqlstring != Convert.ToString(pldtblresult.Rows[i]["trastype"]))
+                    if (pcSqlstring != Convert.ToString(pldtblresult.Rows[i]["Exportslip_37"]))
                     {
                         if (string.IsNullOrEmpty(pcSqlstring) == false)
                         {
@@ -800,7 +811,7 @@ namespace exportdemat
                             loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
 
                         }
-                        pcSqlstring = Convert.ToString(pldtblresult.Rows[i]["trastype"]);
+                        pcSqlstring = Convert.ToString(pldtblresult.Rows[i]["Exportslip_37"]);
                         lcFilename = lcExportpath + "validatescrip_scrip_published_pledge-" + pcSqlstring + "-" + Convert.ToString(pldtblfiles.Rows[0]["IEX"]) + "-" + tdExecutiondate.ToString("ddMMyyyy") + ".csv";
                         try
                         {
@@ -846,6 +857,7 @@ namespace exportdemat
                     pcSqlstring += " and slipserial = :slipserial_1";
 
                     loUcmdCn.CommandText = pcSqlstring;
+                    loUcmdCn.BindByName = true;
                     loUcmdCn.ArrayBindCount = System.Convert.ToInt32(tnScripserialno.Count);
                     loUcmdCn.Parameters.Clear();
                     loUcmdCn.Parameters.Add(vnslipserial).Value = tnSlipserial.ToArray();
