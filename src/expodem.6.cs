@@ -65,6 +65,7 @@ namespace exportdemat
                     // CreateDirectory does nothing if the folder already exists. It throws only
                     // when it cannot be created.
                     DirectoryInfo dinfo = Directory.CreateDirectory(pcImportfolder);
+                    Directory.CreateDirectory(pcImportfolder + @"\" + tcExchangecode.Trim());
 
                 }
                 catch (Exception oErr1)
@@ -100,8 +101,8 @@ namespace exportdemat
                 pcSql2 += " b.teisexch_typusetyp as target_typusetyp, b.teisexch_cdsldef as target_cdsldef, ";
                 pcSql2 += " b.teisexch_cdselltype as target_cdselltype,b.teisexch_cdbuydef as target_cdbuydef, ";
                 pcSql2 += " b.teisexch_cdbuytype as target_cdbuytype,b.teisexch_iscustodianbroker as target_iscustodianbroker, ";
-                // equtype is '001' for the listed exchange operations and a blank otherwise. It is
-                // later read with Convert.ToInt16 to choose the file layout.
+                // equtype is '001' for the listed exchange operations and a blank otherwise. The
+                // detail query marks its rows 1 or 0 the same way, to choose the file layout.
                 pcSql2 += " b.teisexch_isownaccred as target_isownaccred, case when a.teisexch_operation in ('GDEC','EDEC','CONVG','CONVE','GBCM','GB07','GBDT','GR98') then '001' else ' ' ";
                 pcSql2 += " end as equtype from itca_system_exchangeparms a, itca_system_exchangeparms b where a.teisexch_corpact_sl=0 ";
                 // Quotes are doubled so the values stay inside their SQL string literals. A null
@@ -130,18 +131,19 @@ namespace exportdemat
                 pcSql2 = @"select a.teispledge_dpcode as dpcode,a.teispledge_pldgordropid as pldgordropid,a.TEISPLEDGE_EXECUTIONTIME as executiontime,a.teispledge_qty as qty,";
                 pcSql2 += @"a.teispledge_qtyinaction as qtyinaction,a.teispledge_slipno as slipno,";
                 pcSql2 += @"a.ROWID as ExportRowids ";
-                pcSql2 += @" from pp_demtat_outgoingpledge a ";
+                pcSql2 += @" from pp_demtat_outgoingpledge a where 1 = 2 ";
                 // This result is used only for its schema. Rows describing each exported file are
                 // appended to it and returned to the caller.
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSql2, loLdcommon.gcConn);
                 int Dsrowsexport = loLdcommon.moDataadapter.Fill(dtSlipDetails);
+                dtSlipDetails.Columns.Add("ExportedFile", typeof(string));
                 System.Data.DataTable dtExpsortdatadetail = new System.Data.DataTable();
                 pcSql2 = string.Empty;
                 pcSql2 += "select a.serialno as serialno,a.dpserialno as dpserialno,a.agreementnumber as agreementnumber,a.productcode as productcode, ";
                 pcSql2 += @"a.productname as productname,a.productcategory as productcategory,a.dtisinnumber as dtisinnumber, ";
                 pcSql2 += @"a.fromcdslaccount as fromcdslaccount,a.tocdslaccount as tocdslaccount, ";
-                pcSql2 += @"from_unixtime(a.txn_execution_date/1000,'dd-MM-yyyy') as txn_execution_date, ";
-                pcSql2 += @"from_unixtime(a.txn_date/1000,'dd-MM-yyyy') as txn_date, ";
+                pcSql2 += @"to_char(date '1970-01-01' + a.txn_execution_date/86400000,'dd-MM-yyyy') as txn_execution_date, ";
+                pcSql2 += @"to_char(date '1970-01-01' + a.txn_date/86400000,'dd-MM-yyyy') as txn_date, ";
                 pcSql2 += @"round(a.quantity,3) as quantity,a.slipno as slipno,a.slipletter as slipletter,a.batchno as batchno, ";
                 pcSql2 += @"a.fromclientname as fromclientname,a.toclientname as toclientname,a.fromdpid as fromdpid, ";
                 pcSql2 += @"a.todpid as todpid,a.pledgetype as pledgetype,a.toclientdpcode as toclientdpcode,";
@@ -157,11 +159,13 @@ namespace exportdemat
                 pcSql2 += @" nvl(a.client_pan,' ') as panno,nvl(a.client_address,' ') as address,nvl(a.client_city,' ') as city,nvl(a.client_country,' ') as country,nvl(a.client_pincode,' ') as pincode ";
                 pcSql2 += ",a.fromclientname as firstname,a.broker_dp_id as broker_dp_id,a.broker_client_id as broker_client_id,";
                 pcSql2 += @"nvl(a.client_middlename,' ') as middlename,nvl(a.client_lastname,' ') as lastname ";
+                pcSql2 += @",(select max(b.teispledge_executiontime) from pp_demtat_outgoingpledge b where b.teispledge_exchcode||b.teispledge_finyear||b.teispledge_slipno = a.exchcode||a.finyear||cast(a.exchslipno as varchar2(20)) and b.teispledge_exchoperation = :pOperation) as executiontime ";
+                pcSql2 += @",:pOperation as teispledge_exchoperation,case when :pOperation in ('GDEC','EDEC','CONVG','CONVE','GBCM','GB07','GBDT','GR98') then 1 else 0 end as equtype,count(*) over () as Rowscount ";
                 pcSql2 += @" from demat_pledgor_info a where a.firmnumber = " + loLdcommon.gcFirmnumber + " ";
                 pcSql2 += @"and a.exchangecode = '" + (tcExchangecode ?? "").Replace("'", "''") + "'  ";
-                // The execution date is compared as a dd-MMM-yyyy literal, so the match depends on
-                // the session's date conversion.
-                pcSql2 += @"and a.txn_execution_date='" + tdExecutiondate.ToString("dd-MMM-yyyy") + "'";
+                // The execution date column holds epoch milliseconds; its day is compared with the
+                // bound execution date.
+                pcSql2 += @"and trunc(date '1970-01-01' + a.txn_execution_date/86400000) = :pExecutiondate";
                 pcSql2 += @" and a.pledgor_dpid = '" + (tcPledgordpid ?? "").Replace("'", "''") + "' ";
                 // Unless the entire series is requested, only serial numbers from start to end
                 // inclusive are taken.
@@ -187,6 +191,9 @@ namespace exportdemat
                 pcSql2 += " and a.TEISPLEDGE_exchoperation='" + (tcExchangeoperation ?? "").Replace("'", "''") + "')";
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSql2, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.SelectCommand.BindByName = true;
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add("pExecutiondate", OracleDbType.Date).Value = tdExecutiondate.Date;
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add("pOperation", OracleDbType.Varchar2).Value = tcExchangeoperation ?? "";
                 loLdcommon.moDataadapter.Fill(dtExpsortdatadetail);
 
                 // An empty selection is not an error from the database. It is reported as "No
@@ -207,6 +214,7 @@ namespace exportdemat
                 List<long> laLlkey = new List<long>();
                 List<long> laSlipno = new List<long>();
                 List<long> laRecordno = new List<long>();
+                List<string> laProductcode = new List<string>();
                 string pcSlipletter = string.Empty;
                 string pcBatchno = string.Empty;
                 int lnCount = 0;
@@ -214,6 +222,7 @@ namespace exportdemat
                 {
                     laLlkey.Add(Convert.ToInt64(loDr["serialno"]));
                     laSlipno.Add(Convert.ToInt64(loDr["dpserialno"]));
+                    laProductcode.Add(Convert.ToString(loDr["productcode"]));
                     lnCount = lnCount + 1;
                     pcSlipletter = Convert.ToString(loDr["slipletter"]);
                     pcBatchno = Convert.ToString(loDr["batchno"]);
@@ -272,10 +281,10 @@ namespace exportdemat
                     // in this run leaves that batch number used, and the rollback in the catch
                     // block does not undo it.
                     loTrans.Commit();
+                    loTrans = null;
 
                     // Each file gets a random name under a subfolder named after the trimmed
-                    // exchange code. That subfolder is not created here, so the StreamWriter needs
-                    // it to exist.
+                    // exchange code, made with the export folder above.
                     string filepath2 = pcImportfolder + @"\" + tcExchangecode.Trim() + @"\" + System.IO.Path.GetRandomFileName() + ".csv";
                     if (System.IO.File.Exists(filepath2))
                     {
@@ -386,6 +395,7 @@ namespace exportdemat
 
                                 int Exec_cmd521 = loCmd.ExecuteNonQuery();
                                 loTrans.Commit();
+                                loTrans = null;
                                 loCmd.Parameters?.Clear();
 
                                 //Write new file
@@ -447,9 +457,7 @@ namespace exportdemat
                             // The previous type is set before writing so the next iteration can
                             // detect a type change.
                             lnPrevEquType = Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]);
-                            // One entry is added per exported record, in row order. This keeps
-                            // laRecordno index-aligned with laLlkey and laSlipno for the
-                            // array-bound updates below.
+                            // One entry is added per exported record, in row order.
                             laRecordno.Add(lnBatchno);
                             lsQty = (Convert.ToDouble(dtExpsortdatadetail.Rows[lnSrlno]["quantity"]) * 1000).ToString().Trim();
                             lsQty = lsQty.PadLeft(15, '0');
@@ -499,7 +507,7 @@ namespace exportdemat
                         // quantities. The header's user id is cut or padded to exactly 8
                         // characters.
                         loFile.WriteLine("0" + lnBatchno.ToString().Trim().PadLeft(8, '0') + "BD000192" + "BD" + Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().ToUpper() + (Convert.ToInt16(dtExpsortdatadetail.Rows[0]["equtype"]) == 1 ? ("00325822") : (Convert.ToInt16(dtExchangeParms.Rows[0]["teisexch_typusetyp"]) == 1 ? ("00022927") : "00325822")) + "" + lnSeriesCount.ToString().Trim().PadLeft(6, '0') +
-                            DateTime.Now.ToString("ddMMyyyy") + loLdcommon.gcUserid.Trim().PadRight(8, ' ').Substring(0, 8) + (Convert.ToInt16(dtExpsortdatadetail.Rows[0]["equtype"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8,' ') : (Convert.ToInt16(dtExpsortdatadetail.Rows[0]["teisexch_typusetyp"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8, ' ') : Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdselltype"]).Trim().PadRight(8, ' '))) + "".PadLeft(2, ' '));
+                            DateTime.Now.ToString("ddMMyyyy") + loLdcommon.gcUserid.Trim().PadRight(8, ' ').Substring(0, 8) + (Convert.ToInt16(dtExpsortdatadetail.Rows[0]["equtype"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8,' ') : (Convert.ToInt16(dtExchangeParms.Rows[0]["teisexch_typusetyp"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8, ' ') : Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdselltype"]).Trim().PadRight(8, ' '))) + "".PadLeft(2, ' '));
                         // lnRecordcount2 counts written records for the statistics. Like the
                         // approved count above, it is not reset on rollover.
                         int lnRecordcount = dtExpsortdatadetail.Rows.Count;
@@ -590,6 +598,7 @@ namespace exportdemat
 
                                 int Exec_cmd521 = loCmd.ExecuteNonQuery();
                                 loTrans.Commit();
+                                loTrans = null;
                                
 
                                 // The header count here uses lnSeriesCount from above, capped at
@@ -673,7 +682,7 @@ namespace exportdemat
                     // laLlkey and be in the same row order.
                     loCmd.ArrayBindCount = Convert.ToInt32(laLlkey.Count);
                     loCmd.Parameters?.Clear();
-                    loCmd.Parameters.Add(p_agreementnumber).Value = laRecordno.ToArray();
+                    loCmd.Parameters.Add(p_agreementnumber).Value = laProductcode.ToArray();
                     loCmd.Parameters.Add(p_executiondate).Value = laLlkey.ToArray();
                     loCmd.Parameters.Add(p_dpserialno).Value = laSlipno.ToArray();
 
@@ -691,7 +700,7 @@ namespace exportdemat
                     loCmd.CommandText = pcsql;
                     loCmd.ArrayBindCount = Convert.ToInt32(laLlkey.Count);
                     loCmd.Parameters?.Clear();
-                    loCmd.Parameters.Add(p_agreementnumber).Value = laRecordno.ToArray();
+                    loCmd.Parameters.Add(p_agreementnumber).Value = laProductcode.ToArray();
                     loCmd.Parameters.Add(p_executiondate).Value = laLlkey.ToArray();
                     loCmd.Parameters.Add(p_dpserialno).Value = laSlipno.ToArray();
 
@@ -744,15 +753,14 @@ namespace exportdemat
             }
             catch (Exception oErr2)
             {
-                // lnLineofcode stays 0 when the trace has no line marker. The text after ":line"
-                // must be digits only, or this conversion throws inside the handler.
+                // lnLineofcode is the number after the first ":line" marker, or 0 without one.
                 int lnLineofcode=0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(oErr2.StackTrace, @":line (\d)+") == true)
                 {
                     Match loMatch = System.Text.RegularExpressions.Regex.Match(oErr2.StackTrace, @":line (\d)+");
                     if (loMatch.Index > 0)
                     {
-                        lnLineofcode = Convert.ToInt32(oErr2.StackTrace.Substring(oErr2.StackTrace.IndexOf(":line", 0) + 6));
+                        lnLineofcode = Convert.ToInt32(loMatch.Value.Substring(6));
 
                     }
                 }
@@ -784,7 +792,7 @@ namespace exportdemat
             {
                 // Every exit path, including the early returns, disposes the shared connection and
                 // sets it to null. The caller must supply a fresh connection before calling again.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

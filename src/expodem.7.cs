@@ -119,7 +119,7 @@ namespace exportdemat
                 lcSqlStatement += "sourcedpid, targetidtyp, targetctrpty, targettrcds, targetctrpty2, targetoffmarseller, targetoffmarbuyer, sourcetrcds, sourcectrpty, sourcectrpty2, nsdltransstatus, cdsltransstatus, issuename, occupationcode, executiontime, tradeexecutiontime, nonliquid, custodianodinstrid, pooracctnumber, prodsettlementvarcode, poracctname, dtradeexecutiontime,";
                 // The execution date is put into the text as a dd/MMM/yyyy literal and is not
                 // bound as a parameter.
-                lcSqlStatement += ":firmnumber as maintfirmnumber, " + (String.Format("to_date('{0:dd/MMM/yyyy}','dd/MON/yyyy')", tdExecutiondate)) + " as maintexecutiondate";
+                lcSqlStatement += ":firmnumber as maintfirmnumber, " + (String.Format("to_date('{0:dd/MMM/yyyy}','dd/MON/yyyy')", tdExecutiondate)) + " as maintexecutiondate, receipt_isin, rrowsno, reqserialno";
                 lcSqlStatement += " from exchspeedepm where (source_dp_id in (select dpid from defaultdpmap ) or target_dp_id in (select dpid from defaultdpmap )) and drequestno = :drequestno and recordtype = 1  ";
                 lcSqlStatement += " and pledgorpid = :pledgorpid";
                 lcSqlStatement += (tnEntireseries == 1 ? "" : " and sourceexchtransno >= " + tnStartserialno + " and sourceexchtransno <= " + tnEndserialno +
@@ -129,7 +129,7 @@ namespace exportdemat
                 lcSqlStatement += "orderno, trdorderno, tradedate, trdeliverydate, targetcdslid, targetaccnt, targettype, targeerrmsg, targetremarks, targeterrcode, sourcecdslid, sourceaccnt, sourcetype, sourceerrmsg, sourceremarks, sourceerrcode, targetdptype, targetdpid, targetdpname,";
                 lcSqlStatement += " targetseries, sourceseries, targetisin, targettransferqty, targetprice, targetprofvalue, grosstransferqty, grossprice, grossprofvalue, issuer, sgllevyslipno, sgllevyslipdate, sgllevyamt, sgllevyreason, cmslipno, cmslipdate, targetexchflag, targettranpriority, sourceexchflag, sourcedptype, sourcedpname, speedetransactiontype, sourceoffmarketbuyer,";
                 lcSqlStatement += "sourcedpid, targetidtyp, targetctrpty, targettrcds, targetctrpty2, targetoffmarseller, targetoffmarbuyer, sourcetrcds, sourcectrpty, sourcectrpty2, nsdltransstatus, cdsltransstatus, issuename, occupationcode, executiontime, tradeexecutiontime, nonliquid, custodianodinstrid, pooracctnumber, prodsettlementvarcode, poracctname, dtradeexecutiontime,";
-                lcSqlStatement += ":firmnumber as maintfirmnumber, " + (String.Format("to_date('{0:dd/MMM/yyyy}','dd/MON/yyyy')", tdExecutiondate)) + " as maintexecutiondate";
+                lcSqlStatement += ":firmnumber as maintfirmnumber, " + (String.Format("to_date('{0:dd/MMM/yyyy}','dd/MON/yyyy')", tdExecutiondate)) + " as maintexecutiondate, receipt_isin, rrowsno, reqserialno";
                 lcSqlStatement += " from  exchspeedepm where (source_dp_id in (select dpid from defaultdpmap ) or target_dp_id in (select dpid from defaultdpmap )) and drequestno = :drequestno and recordtype in ( 4,5,6) ";
                 lcSqlStatement += " and pledgorpid = :pledgorpid";
                 lcSqlStatement += (tnEntireseries == 1 ? "" : " and targetexchtransno >= " + tnStartserialno + " and targetexchtransno <= " + tnEndserialno + "");
@@ -157,6 +157,7 @@ namespace exportdemat
                 List<Int64> lnSerialno = new List<long>();
                 List<Int64> lnSerialreference = new List<long>();
                 String lcIsin = string.Empty;
+                Int32 lnFirstrow = 0;
                 Int32 lnNoofrece = 0;
                 for (int i = 0; i <= tblFindata.Rows.Count - 1; i++)
                 {
@@ -170,6 +171,7 @@ namespace exportdemat
                         if (String.IsNullOrEmpty(lcIsin))
                         {
                             lcIsin = Convert.ToString(tblFindata.Rows[i]["targetisin"]);
+                            lnFirstrow = i;
                         }
                     }
                 }
@@ -222,10 +224,10 @@ namespace exportdemat
                     oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
                     Int32 lnRowafft = oCmd.ExecuteNonQuery();
                     dataTrans.Commit();
+                    dataTrans = null;
                     // GetRandomFileName makes every upload file name unique, so two runs never
-                    // write to the same file. BU or DO is taken from the first fetched row, not
-                    // from the group being written.
-                    lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[0]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
+                    // write to the same file. BU or DO is taken from the first row of the pass.
+                    lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[lnFirstrow]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
                     try
                     {
                         if (File.Exists(lcfilename))
@@ -246,10 +248,10 @@ namespace exportdemat
                     // date as yyyyMMdd, user id padded or cut to exactly 8 characters, 8-character
                     // attribute and 2 spaces. For example, file 1007 starts "00001007001".
                     lcfile.WriteLine(lnFileno.ToString().Trim().PadLeft(8, '0') + "001" + (lcIsin.Trim().ToUpper()) + (Convert.ToInt16(lbltemparam.Rows[0]["wrapping"]) == 1 ?
-                        "1" : " ") + (Convert.ToInt32(tblFindata.Rows[0]["sourceexchtransno"])).ToString().Trim().PadLeft(6, '0') + (System.DateTime.Now.ToString("yyyyMMdd")) +
+                        "1" : " ") + (Convert.ToInt32(tblFindata.Rows[lnFirstrow]["sourceexchtransno"])).ToString().Trim().PadLeft(6, '0') + (System.DateTime.Now.ToString("yyyyMMdd")) +
                         (loLdcommon.gcUserid.Trim().PadRight(8, ' ')).Substring(0, 8) + Convert.ToString(lbltemparam.Rows[0]["physicalsegattrbs"]).Trim().PadRight(8, ' ') +
                         (" ").PadLeft(2, ' '));
-                    lcSdptype = Convert.ToString(tblFindata.Rows[0]["sourcedptype"]);
+                    lcSdptype = Convert.ToString(tblFindata.Rows[lnFirstrow]["sourcedptype"]);
                     String lcExchangeorder = String.Empty;
                     double lnTransqty = 0;
                     Int32 lnSrnos = 1;
@@ -322,6 +324,7 @@ namespace exportdemat
                                 oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
                                 lnRowafft = oCmd.ExecuteNonQuery();
                                 dataTrans.Commit();
+                                dataTrans = null;
                                 lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[i]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
                                 try
                                 {
@@ -404,6 +407,7 @@ namespace exportdemat
                             // lcSdptype is set from the first matching row, so that row does not
                             // close an empty file as a type change.
                             lcSdptype = Convert.ToString(tblFindata.Rows[i]["sourcedptype"]);
+                            lnFirstrow = i;
                         }
                     }
                 }
@@ -451,8 +455,9 @@ namespace exportdemat
                     OracleParameter ltsegment1 = oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
                     Int32 lnRowafft = oCmd.ExecuteNonQuery();
                     dataTrans.Commit();
+                    dataTrans = null;
                     oCmd.Parameters.Clear();
-                    lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[0]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
+                    lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[lnFirstrow]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
                     try
                     {
                         if (File.Exists(lcfilename))
@@ -532,6 +537,7 @@ namespace exportdemat
                                 ltsegment1 = oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
                                 lnRowafft = oCmd.ExecuteNonQuery();
                                 dataTrans.Commit();
+                                dataTrans = null;
                                 lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[i]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
                                 try
                                 {
@@ -600,7 +606,7 @@ namespace exportdemat
                 // The order by uses column positions. Adding or removing columns earlier in the
                 // select list changes what the rows are sorted on. The per-DP split below needs
                 // rows with the same targetdpid to come back next to each other.
-                lcSqlStatement += "  order by 68, 9";
+                lcSqlStatement += "  order by 34, 9";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":firmnumber", Convert.ToString(loLdcommon.gcFirmnumber));
@@ -702,7 +708,7 @@ namespace exportdemat
                 lcSqlStatement += " from  exchspeedepm where (source_dp_id in (select dpid from defaultdpmap ) or target_dp_id in (select dpid from defaultdpmap )) and recordtype in ( 4,5,6) ";
                 lcSqlStatement += " and pledgorpid = :pledgorpid";
                 lcSqlStatement += (tnEntireseries == 1 ? "" : " and targetexchtransno >= " + tnStartserialno + " and targetexchtransno <= " + tnEndserialno + "");
-                lcSqlStatement += "  order by 68, 9";
+                lcSqlStatement += "  order by 34, 9";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":firmnumber", Convert.ToString(loLdcommon.gcFirmnumber));
@@ -838,8 +844,7 @@ namespace exportdemat
                     ltreqserialno = null;
                     ExportFileNo = null;
                 }
-                // This commits the export-marking transaction. If no rows were marked, dataTrans
-                // still holds the last slip-book transaction, which was already committed.
+                // This commits the export-marking transaction.
                 if (dataTrans != null)
                 {
                     dataTrans.Commit();
@@ -917,7 +922,7 @@ namespace exportdemat
             {
                 // Runs on every path, so the shared connection and adapter are disposed and set to
                 // null. Callers must open a new connection before using loLdcommon again.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

@@ -27,9 +27,15 @@ namespace exportdemat.Tests
         [Fact]
         public void CdslPledgeExport_RefusesAClosedConnection()
         {
-            DataTable tblOut;
-            DataTable tblResult = loExpodem.CdslPledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "PLG", "", loLdAddon, "IN300000", out tblOut, 0, "", "", 0, 0);
-            AssertRefused(tblResult, tblOut, "NO CONNECTION AVAILABLE.");
+            // The second call brings a new connection to the session whose adapter the first
+            // call released.
+            for (int lnCall = 1; lnCall <= 2; lnCall++)
+            {
+                loLdcommon.gcConn = new OracleConnection();
+                DataTable tblOut;
+                DataTable tblResult = loExpodem.CdslPledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "PLG", "", loLdAddon, "IN300000", out tblOut, 0, "", "", 0, 0);
+                AssertRefused(tblResult, tblOut, "NO CONNECTION AVAILABLE.");
+            }
         }
 
         [Fact]
@@ -51,17 +57,29 @@ namespace exportdemat.Tests
         [Fact]
         public void SpeedePledgeExport_RefusesAClosedConnection()
         {
-            DataTable tblOut;
-            DataTable tblResult = loExpodem.SpeedePledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "EPLE", "", loLdAddon, "IN300000", out tblOut, "", "", "", 0);
-            AssertRefused(tblResult, tblOut, "Connection Error");
+            // The second call brings a new connection to the session whose adapter the first
+            // call released.
+            for (int lnCall = 1; lnCall <= 2; lnCall++)
+            {
+                loLdcommon.gcConn = new OracleConnection();
+                DataTable tblOut;
+                DataTable tblResult = loExpodem.SpeedePledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "EPLE", "", loLdAddon, "IN300000", out tblOut, "", "", "", 0);
+                AssertRefused(tblResult, tblOut, "Connection Error");
+            }
         }
 
         [Fact]
         public void SpeedeUnPledgeExport_RefusesAClosedConnection()
         {
-            DataTable tblOut;
-            DataTable tblResult = loExpodem.SpeedeUnPledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "UPL", "", loLdAddon, "IN300000", out tblOut, 0, 0);
-            AssertRefused(tblResult, tblOut, "Connection not open");
+            // The second call brings a new connection to the session whose adapter the first
+            // call released.
+            for (int lnCall = 1; lnCall <= 2; lnCall++)
+            {
+                loLdcommon.gcConn = new OracleConnection();
+                DataTable tblOut;
+                DataTable tblResult = loExpodem.SpeedeUnPledgeExport(1, 0, 0, 0, loLdcommon, "", DateTime.Today, 0, "11", "UPL", "", loLdAddon, "IN300000", out tblOut, 0, 0);
+                AssertRefused(tblResult, tblOut, "Connection not open");
+            }
         }
     }
 }
