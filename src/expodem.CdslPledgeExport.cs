@@ -57,14 +57,6 @@ namespace exportdemat
                 }
                 catch (Exception loError)
                 {
-                    var lcLineno = string.Empty;
-                    if (Regex.IsMatch(loError.StackTrace, @"\.cs"))
-                    {
-                        if (Regex.Match(loError.StackTrace, @"\.cs").Index > 0)
-                        {
-                            var lnLineno = Convert.ToString(loError.StackTrace.Substring(loError.StackTrace.IndexOf(":line") + 6));
-                        }
-                    }
                     loLdcommon.gcErrormessage = "UNABLE TO CREATE/ACCESS EXPORT FILES PATH - " + lcFilepath + ".";
                     loLdcommon.WriteToErrorLog($"CDSL Pledge Export | {MethodInfo.GetCurrentMethod().Name}", loError.StackTrace, loLdcommon.gcErrormessage, "", "", lcSql);
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -72,9 +64,8 @@ namespace exportdemat
                     return null;
                 }
 
-                var loDtexport = new DataTable();
                 var lcCriteria = $"nTransNetCode = {tcExchangecode} AND nFinyear = {loLdcommon.gcFinancialyear}";
-                loDtexport = loLdAddon.getExchangeparameter(1, 1, lcCriteria, "", tcBackend, "*", tcExchangecode, tcExchangeoperation, loLdcommon);
+                var loDtexport = loLdAddon.getExchangeparameter(1, 1, lcCriteria, "", tcBackend, "*", tcExchangecode, tcExchangeoperation, loLdcommon);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -84,13 +75,13 @@ namespace exportdemat
                     return null;
                 }
 
-                var loDtusime = new DataTable();
+                var loDtfiles = new DataTable();
 
                 //Get the CDSL Member ID 
                 lcSql = $"SELECT cCtclid FROM {loLdcommon.gcAccmaster} {tcBackend}";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.Fill(loDtusime);
-                loDtusime.Columns.Add("I_FILENAME", typeof(string));
+                loLdcommon.moDataadapter.Fill(loDtfiles);
+                loDtfiles.Columns.Add("I_FILENAME", typeof(string));
 
                 var loDtpledge = new DataTable();
 
@@ -156,10 +147,9 @@ namespace exportdemat
 
                 var lnExecutionids = new List<long> { };
                 var lnSerialnos = new List<long> { };
-                var pclexecid = new List<long> { };
 
                 var lcPledgorid = string.Empty;
-                var lcNcdotpbid = string.Empty;
+                var lcPleacctno = string.Empty;
 
                 var lnDekfilerecord = 0;
 
@@ -175,12 +165,12 @@ namespace exportdemat
                     if (Convert.ToInt16(loDtpledge.Rows[i]["TYP_SCTN"]) == 0)
                     {
                         lcPledgorid = Convert.ToString(loDtpledge.Rows[i]["C_ACCTNO"]);
-                        lcNcdotpbid = Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]);
+                        lcPleacctno = Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]);
                     }
                     else
                     {
                         lcPledgorid = Convert.ToString(loDtpledge.Rows[i]["PSNACNO"]);
-                        lcNcdotpbid = Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]);
+                        lcPleacctno = Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]);
                     }
                 }
 
@@ -188,13 +178,11 @@ namespace exportdemat
 
                 if (lnDekfilerecord != 0)
                 {
-                    lcSql = string.Empty;
-
                     //Get the initial sequence number for this batch.
                     var loDtfilecount = new DataTable();
                     lcSql = "SELECT (SELECT N_CURR_NO FROM APPLICATION.LDSERIES WHERE C_SERIESCODE='LDFILE') AS N_CURR_NO FROM DUAL";
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                    var lnFilecountrows = loLdcommon.moDataadapter.Fill(loDtfilecount);
+                    loLdcommon.moDataadapter.Fill(loDtfilecount);
 
                     lnDekfilerecord = Convert.ToInt32(loDtpledge.Rows[0]["RUNNINGCOUNT"]);
                     var lnBatchcount = lnDekfilerecord;
@@ -219,7 +207,7 @@ namespace exportdemat
                         {
                             if (tnEncryptedfile == 0) //  if normal file
                             {
-                                lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcNcdotpbid.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno;
+                                lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcPleacctno.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno;
                             }
                             else
                             {
@@ -230,7 +218,7 @@ namespace exportdemat
                         {
                             if (tnEncryptedfile == 0) //  if normal file
                             {
-                                lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcNcdotpbid.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcPledgorid.Trim().Substring(2, 6) + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno + ".gpg";
+                                lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcPleacctno.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcPledgorid.Trim().Substring(2, 6) + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno + ".gpg";
                             }
                             else
                             {
@@ -252,9 +240,9 @@ namespace exportdemat
                     }
 
                     tfwrite = new StreamWriter(lcFilename);
-                    myDataRow = loDtusime.NewRow();
+                    myDataRow = loDtfiles.NewRow();
                     myDataRow["I_FILENAME"] = lcFilename;
-                    loDtusime.Rows.Add(myDataRow);
+                    loDtfiles.Rows.Add(myDataRow);
 
                     var lcSer = lnBatchcount.ToString().Trim().PadLeft(6, '0');
                     if (tnCommonfileformat == 0) //AGENCY
@@ -275,27 +263,26 @@ namespace exportdemat
 
                     var lnRecordcount = loDtpledge.Rows.Count;
                     var execcount = 0;
-                    long lcPrevexecid = -1;
+                    long lnPrevexecid = -1;
                     var lnCounter = 0;
 
                     var lnDekcount = 1;
                     for (int i = 0; i <= loDtpledge.Rows.Count - 1; i++)
                     {
-                        if (lcPrevexecid != -1 && lcPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]) || lnCounter == 9000)
+                        if (lnPrevexecid != -1 && lnPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]) || lnCounter == 9000)
                         {
-                            if ((tfwrite) != null)
+                            if (tfwrite != null)
                             {
                                 tfwrite.Close();
                             }
 
                             //Update the Requestlog for file-wise export statistics.
-                            var lcUpdateDetailStatus = loLdcommon.setUserImportFilesstat(tdExecutiondate, "PLD", lcFilename, tcExchangecode, "", 0, lnRecordcount, execcount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
+                            loLdcommon.setUserImportFilesstat(tdExecutiondate, "PLD", lcFilename, tcExchangecode, "", 0, lnRecordcount, execcount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
 
                             var loDtneworacletrans = new DataTable();
-                            lcSql = string.Empty;
                             lcSql = "SELECT (SELECT N_CURR_NO FROM APPLICATION.LDSERIES WHERE C_SERIESCODE='LDFILE') AS N_CURR_NO FROM DUAL";
                             loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                            var lnNewfilecountrows = loLdcommon.moDataadapter.Fill(loDtneworacletrans);
+                            loLdcommon.moDataadapter.Fill(loDtneworacletrans);
 
                             lnFileno = Convert.ToInt32(loDtneworacletrans.Rows[0][0]);
                             lcFileno = lnFileno.ToString().Trim().PadLeft(5, '0');
@@ -309,7 +296,7 @@ namespace exportdemat
                                 {
                                     if (tnEncryptedfile == 0) //  if normal file
                                     {
-                                        lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcNcdotpbid.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno;
+                                        lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcPleacctno.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno;
                                     }
                                     else
                                     {
@@ -320,7 +307,7 @@ namespace exportdemat
                                 {
                                     if (tnEncryptedfile == 0) //  if normal file
                                     {
-                                        lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcNcdotpbid.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcPledgorid.Trim().Substring(2, 6) + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno + ".gpg";
+                                        lcFilename = lcFilepath + "\\EXPORT_REM" + lcPledgorid.Trim() + lcPleacctno.Trim() + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcPledgorid.Trim().Substring(2, 6) + "." + DateTime.Now.ToString("yyyyMMdd") + "." + lcFileno + ".gpg";
                                     }
                                     else
                                     {
@@ -342,19 +329,19 @@ namespace exportdemat
                             }
 
                             tfwrite = new StreamWriter(lcFilename);
-                            myDataRow = loDtusime.NewRow();
+                            myDataRow = loDtfiles.NewRow();
                             myDataRow["I_FILENAME"] = lcFilename;
-                            loDtusime.Rows.Add(myDataRow);
+                            loDtfiles.Rows.Add(myDataRow);
 
                             lnDekfilerecord = lnDekfilerecord - lnCounter;
                             lnCounter = 0;
 
-                            if (lcPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]))
+                            if (lnPrevexecid != Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]))
                             {
                                 lnDekfilerecord = Convert.ToInt32(loDtpledge.Rows[i]["RUNNINGCOUNT"]);
                                 if (Convert.ToInt32(loDtpledge.Rows[i]["RUNNINGCOUNT"]) > 9000)
                                 {
-                                    lcSer = Convert.ToInt32(9000).ToString().Trim().PadLeft(6, '0');
+                                    lcSer = 9000.ToString().Trim().PadLeft(6, '0');
                                 }
                                 else
                                 {
@@ -363,7 +350,7 @@ namespace exportdemat
                             }
                             else if (lnDekfilerecord > 9000)
                             {
-                                lcSer = Convert.ToInt32(9000).ToString().Trim().PadLeft(6, '0');
+                                lcSer = 9000.ToString().Trim().PadLeft(6, '0');
                             }
                             else
                             {
@@ -387,12 +374,11 @@ namespace exportdemat
                             }
                         }
 
-                        lcPrevexecid = Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]);
+                        lnPrevexecid = Convert.ToInt64(loDtpledge.Rows[i]["EXECUTIONID"]);
                         var sBrcode = Convert.ToString(loDtpledge.Rows[i]["C_OFFICECODE"]).PadRight(8, ' ');
                         var dQty = string.Format("{0:0.00}", Convert.ToDouble(loDtpledge.Rows[i]["N_QTY"])).Trim();
                         var sIsinid = loDtpledge.Rows[i]["ISIN_CD"].ToString().Trim().PadRight(16, ' ');
 
-                        pclexecid.Add(Convert.ToInt64(lcFileno));
                         var lcExecutionid = loDtpledge.Rows[i]["EXECUTIONID"].ToString().Trim().PadRight(10, ' ');
                         var lcSerialno = loDtpledge.Rows[i]["SERIALNO"].ToString().Trim().PadRight(10, ' ');
                         var ldExecutiondate = Convert.ToDateTime(loDtpledge.Rows[i]["EXECUTIONDATE"]);
@@ -433,7 +419,7 @@ namespace exportdemat
                                       Convert.ToString(loDtpledge.Rows[i]["C_PLDGTYP"]) +
                                       Convert.ToString(loDtpledge.Rows[i]["exe_mode"]) +
                                       Convert.ToString(loDtpledge.Rows[i]["C_POOL_ACCTNO"]) +
-                                      Convert.ToString(DateTime.Now.ToString("dd/MM/yyyy") + "" + Environment.NewLine));
+                                      DateTime.Now.ToString("dd/MM/yyyy") + Environment.NewLine);
                             }
                             else if (Convert.ToInt16(loDtpledge.Rows[i]["N_TRNSNET"]) == 0)
                             {
@@ -464,11 +450,11 @@ namespace exportdemat
                                  Convert.ToString(loDtpledge.Rows[i]["BCLASS"]).Trim() +
                                  Convert.ToString(loDtpledge.Rows[i]["exe_mode"]) +
                                  Convert.ToString(loDtpledge.Rows[i]["C_POOL_ACCTNO"]) +
-                                 Convert.ToString(DateTime.Now.ToString("dd/MM/yyyy")).Trim() + "" + Environment.NewLine);
+                                 DateTime.Now.ToString("dd/MM/yyyy").Trim() + Environment.NewLine);
                             }
                             else
                             {
-                                tfwrite.Write(@"REM" + Convert.ToString(loDtpledge.Rows[i]["PSNACNO"]) + Convert.ToString(loDtpledge.Rows[i]["C_ACCTNO"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLPOAID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLEPOAID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]) + Convert.ToString(loDtpledge.Rows[i]["C_TRNTYPE"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["referenceno"]).Trim() + (Convert.ToInt64(loDtpledge.Rows[i]["N_TRNNO"]) == 0 ? ((Convert.ToInt64(loDtpledge.Rows[i]["N_PSN_NUM"]) == 0) ? Convert.ToString(loDtpledge.Rows[i]["C_CNTR_NO"]) : Convert.ToString(loDtpledge.Rows[i]["C_IN_CONT_NO"])) : "") + Convert.ToString(loDtexport.Rows[0]["COMPANY_ID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["C_DDPIPANNO"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["NAV_AMT"]) + Convert.ToString(loDtpledge.Rows[i]["PPLPCH2_CODE"]) + Convert.ToString(loDtpledge.Rows[i]["ISIN_CD"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["N_QTY"]) + Convert.ToString(loDtpledge.Rows[i]["BCLASS"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["exe_mode"]) + Convert.ToString(loDtpledge.Rows[i]["C_POOL_ACCTNO"]) + Convert.ToString(DateTime.Now.ToString("dd/MM/yyyy")).Trim() + Environment.NewLine);
+                                tfwrite.Write(@"REM" + Convert.ToString(loDtpledge.Rows[i]["PSNACNO"]) + Convert.ToString(loDtpledge.Rows[i]["C_ACCTNO"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLPOAID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLEPOAID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["PLEACCTNO"]) + Convert.ToString(loDtpledge.Rows[i]["C_TRNTYPE"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["referenceno"]).Trim() + (Convert.ToInt64(loDtpledge.Rows[i]["N_TRNNO"]) == 0 ? ((Convert.ToInt64(loDtpledge.Rows[i]["N_PSN_NUM"]) == 0) ? Convert.ToString(loDtpledge.Rows[i]["C_CNTR_NO"]) : Convert.ToString(loDtpledge.Rows[i]["C_IN_CONT_NO"])) : "") + Convert.ToString(loDtexport.Rows[0]["COMPANY_ID"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["C_DDPIPANNO"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["NAV_AMT"]) + Convert.ToString(loDtpledge.Rows[i]["PPLPCH2_CODE"]) + Convert.ToString(loDtpledge.Rows[i]["ISIN_CD"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["N_QTY"]) + Convert.ToString(loDtpledge.Rows[i]["BCLASS"]).Trim() + Convert.ToString(loDtpledge.Rows[i]["exe_mode"]) + Convert.ToString(loDtpledge.Rows[i]["C_POOL_ACCTNO"]) + DateTime.Now.ToString("dd/MM/yyyy").Trim() + Environment.NewLine);
                             }
                         }
                         else
@@ -485,7 +471,7 @@ namespace exportdemat
                     if (tfwrite != null)
                     {
                         tfwrite.Close();
-                        var lnWebExportStatus = loLdcommon.setUserImportFilesstat(tdExecutiondate, "PLD", lcFilename, tcExchangecode, "", 0, lnRecordcount, execcount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "PLD", lcFilename, tcExchangecode, "", 0, lnRecordcount, execcount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
                     }
 
                     loLdcommon.gcErrormessage = @"OK";
@@ -496,37 +482,37 @@ namespace exportdemat
                     loOracletrans = loLdcommon.gcConn.BeginTransaction();
                     loOraclecmd.Transaction = loOracletrans;
 
-                    var lcExecutionid = new OracleParameter("lcExecutionid", OracleDbType.NChar);
-                    var lcSerialno = new OracleParameter("lcSerialno", OracleDbType.NChar);
-                    var ldExecutiondate = new OracleParameter("ldExecutiondate", OracleDbType.Date);
+                    var loExecutionid = new OracleParameter("lcExecutionid", OracleDbType.NChar);
+                    var loSerialno = new OracleParameter("lcSerialno", OracleDbType.NChar);
+                    var loExecutiondate = new OracleParameter("ldExecutiondate", OracleDbType.Date);
 
                     lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}' AND EXECUTIONID=:lcExecutionid AND SERIALNO=:lcSerialno";
                     loOraclecmd.CommandText = lcSql;
-                    loOraclecmd.ArrayBindCount = Convert.ToInt32(lnExecutionids.Count);
+                    loOraclecmd.ArrayBindCount = lnExecutionids.Count;
                     loOraclecmd.Parameters.Clear();
-                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
-                    loOraclecmd.Parameters.Add(lcExecutionid).Value = lnExecutionids.ToArray();
-                    loOraclecmd.Parameters.Add(lcSerialno).Value = lnSerialnos.ToArray();
+                    loOraclecmd.Parameters.Add(loExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
+                    loOraclecmd.Parameters.Add(loExecutionid).Value = lnExecutionids.ToArray();
+                    loOraclecmd.Parameters.Add(loSerialno).Value = lnSerialnos.ToArray();
 
-                    Int32 lnUpdatedrows = loOraclecmd.ExecuteNonQuery();
+                    loOraclecmd.ExecuteNonQuery();
 
                     lcSql = "UPDATE " + loLdcommon.gcUseractivities + $" SET N_STATUS=1,N_LOCAL_PROCESS=10,N_LOCAL_USER='{loLdcommon.gcUserid}',N_LOCAL_MCH=1,N_LOCAL_PROCNUM=0,N_LOCAL_PROCAMT=1,N_LOCAL_ERRORS=0,N_LOCAL_WARNS=0,N_PROCESS=1 WHERE N_STATUS=0 AND D_SYSDATE=:ldExecutiondate AND N_LOCAL_PROCESS=2 AND N_LOCAL_MCH=0 AND C_USERID = '{loLdcommon.gcFirmnumber}' AND EXECUTIONID=:lcExecutionid AND SERIALNO=:lcSerialno";
                     loOraclecmd.CommandText = lcSql;
-                    loOraclecmd.ArrayBindCount = Convert.ToInt32(lnExecutionids.Count);
+                    loOraclecmd.ArrayBindCount = lnExecutionids.Count;
                     loOraclecmd.Parameters.Clear();
-                    loOraclecmd.Parameters.Add(ldExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
-                    loOraclecmd.Parameters.Add(lcExecutionid).Value = lnExecutionids.ToArray();
-                    loOraclecmd.Parameters.Add(lcSerialno).Value = lnSerialnos.ToArray();
+                    loOraclecmd.Parameters.Add(loExecutiondate).Value = Enumerable.Repeat(tdExecutiondate.Date, lnExecutionids.Count).ToArray();
+                    loOraclecmd.Parameters.Add(loExecutionid).Value = lnExecutionids.ToArray();
+                    loOraclecmd.Parameters.Add(loSerialno).Value = lnSerialnos.ToArray();
 
-                    Int32 lnUpdatedrows2 = loOraclecmd.ExecuteNonQuery();
+                    loOraclecmd.ExecuteNonQuery();
 
-                    lcExecutionid?.Dispose();
-                    lcSerialno?.Dispose();
-                    ldExecutiondate?.Dispose();
+                    loExecutionid?.Dispose();
+                    loSerialno?.Dispose();
+                    loExecutiondate?.Dispose();
 
-                    lcExecutionid = null;
-                    lcSerialno = null;
-                    ldExecutiondate = null;
+                    loExecutionid = null;
+                    loSerialno = null;
+                    loExecutiondate = null;
                 }
 
                 loOracletrans?.Commit();
@@ -548,28 +534,27 @@ namespace exportdemat
 
                 lnExecutionids?.Clear();
                 lnSerialnos?.Clear();
-                pclexecid?.Clear();
 
                 lnExecutionids = null;
                 lnSerialnos = null;
-                pclexecid = null;
 
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                     loLdcommon.gcConn.Close();
 
-                return loDtusime;
+                return loDtfiles;
             }
             catch (Exception loError)
             {
-                var lcLineno = 0;
+                var lnLineno = 0;
                 if (Regex.IsMatch(loError.StackTrace, @"\.cs"))
                 {
                     if (Regex.Match(loError.StackTrace, @"\.cs").Index > 0)
                     {
-                        int.TryParse(Regex.Match(loError.StackTrace, @":line (\d+)").Groups[1].Value, out lcLineno);
+                        int.TryParse(Regex.Match(loError.StackTrace, @":line (\d+)").Groups[1].Value, out lnLineno);
                     }
                 }
-                loLdcommon.gcErrormessage = "CDSL Pledge Dek Export : " + loError.Message + Environment.NewLine + $"Error in Function: {MethodInfo.GetCurrentMethod().Name}" + $" (Line No: {lcLineno})";
+                loLdcommon.gcErrormessage = "CDSL Pledge Dek Export : " + loError.Message + Environment.NewLine + $"Error in Function: {MethodInfo.GetCurrentMethod().Name}" + $" (Line No: {lnLineno})";
+
                 loLdcommon.WriteToErrorLog($"CDSL Pledge Export | {MethodInfo.GetCurrentMethod().Name}", loError.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSql);
 
                 if (loOracletrans != null)
