@@ -22,20 +22,20 @@ namespace exportdemat
 			StreamWriter objStreamWriter = null;
 			// The command is created before the try block, so it exists for the status updates at
 			// the end. It is only attached to a transaction once there are rows to mark as sent.
-			OracleCommand objOleDBCommand = loLdcommon.gcConn.CreateCommand();
+			OracleCommand loOraclecmd = loLdcommon.gcConn.CreateCommand();
 			OracleTransaction loSqlTransaction = null;
 			tblOutExportpledge = null;
 			string cstrfilepath;
-			DataTable tblwinitparam;
+			DataTable tblExchangeparam;
 			string lcstring;
 			DataTable tblfilemailid;
 			DataTable tblDataTable;
 			List<long> tcHoldernumberList;
 			List<long> tcExchangerefnoList;
-			List<long> loDemataccNoList;
+			List<long> loSequencenoList;
 			string lcPreviousdpid;
 			string lcPreviousclid;
-			bool lNflag;
+			bool llFirstrow;
 			int lnCustomcount;
 			DataRow loDatarow;
 			int count;
@@ -48,7 +48,7 @@ namespace exportdemat
 			int lnExchangerefno;
 			string lcExchangerefno;
 			int lnLineno;
-			string lccuupstockqty;
+			string lcQuantity;
 			string lcEmailid;
 			string lcReferenceno;
 			string lcPledgerecord;
@@ -87,17 +87,6 @@ namespace exportdemat
 				}
 				catch (Exception ex)
 				{
-					lcstrerrorMessagelog = string.Empty;
-					// The position found here is computed and then discarded, so
-					// lcstrerrorMessagelog stays empty for this error log entry.
-					if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, StringTable.Get(52324)))
-					{
-						if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, StringTable.Get(52324)).Index > 0)
-						{
-							Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf(": ", 0) + 6));
-						}
-					}
-
 					loLdcommon.gcErrormessage = "Not able to create folder for PledgeOut Export," + cstrfilepath + "Pl. create Manually.";
 					loLdcommon.WriteToErrorLog("View Error files", ex.StackTrace, loLdcommon.gcErrormessage, "", "", lcstrerrorMessagelog);
 
@@ -108,9 +97,8 @@ namespace exportdemat
 					return null;
 				}
 
-				tblwinitparam = new DataTable();
 				lcstring = "KEYFIELD='" + tcExchangecode + "|" + loLdcommon.gcFinancialyear + "'";
-				tblwinitparam = loLdAddon.getExchangeparameter(1, 1, lcstring, "", tcBackend, "", tcExchangecode, tcExchangeoperation, loLdcommon);
+				tblExchangeparam = loLdAddon.getExchangeparameter(1, 1, lcstring, "", tcBackend, "", tcExchangecode, tcExchangeoperation, loLdcommon);
 				// The exchange-parameter lookup reports success through the first two characters
 				// of gcErrormessage. Any other prefix aborts the run before any file is touched.
 				// This also requires gcErrormessage to be at least two characters long, or
@@ -125,7 +113,6 @@ namespace exportdemat
 				}
 
 				tblfilemailid = new DataTable();
-				lcstring = "";
 				// The rows already in this table are kept in the result; each file written later
 				// is appended as a new row with FILENAME set.
 				lcstring = "SELECT RTRIM(EMAILID) EMAILID FROM  DEFAULTMAILID WHERE DEFAULTTYPE='1'";
@@ -194,10 +181,10 @@ namespace exportdemat
 
 				tcHoldernumberList = new List<long>();
 				tcExchangerefnoList = new List<long>();
-				loDemataccNoList = new List<long>();
+				loSequencenoList = new List<long>();
 				lcPreviousdpid = string.Empty;
 				lcPreviousclid = string.Empty;
-				lNflag = true;
+				llFirstrow = true;
 				lnCustomcount = 0;
 
 				// Every row's holder number and exchange reference number is collected for the
@@ -210,7 +197,7 @@ namespace exportdemat
 					tcExchangerefnoList.Add(Convert.ToInt64(tblDataTable.Rows[j][StringTable.Get(167120)]));
 					lnCustomcount += 1;
 
-					if (lNflag)
+					if (llFirstrow)
 					{
 						if (Convert.ToInt16(tblDataTable.Rows[j][StringTable.Get(167155)]) == 0)
 						{
@@ -222,7 +209,7 @@ namespace exportdemat
 							lcPreviousdpid = Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167186)]);
 							lcPreviousclid = Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167197)]);
 						}
-						lNflag = false;
+						llFirstrow = false;
 					}
 				}
 
@@ -233,7 +220,6 @@ namespace exportdemat
 
 				if (lnCustomcount != 0)
 				{
-					lcstring = string.Empty;
 					tblexport = new DataTable();
 					lcstring = "SELECT SEQUENCENO FROM EXCHANGEREFERENCENUMBER";
 					loLdcommon.moDataadapter = new OracleDataAdapter(lcstring, loLdcommon.gcConn);
@@ -337,7 +323,6 @@ namespace exportdemat
 								loLdcommon.setUserImportFilesstat(tdExecutiondate, "External Pledge", lcExportfile, tcExchangecode, "", 0, count, i, new FileInfo(lcExportfile).Length, File.GetLastWriteTime(lcExportfile), 0, 0);
 							}
 
-							lcstring = string.Empty;
 							tblexport = new DataTable();
 							lcstring = "SELECT SEQUENCENO FROM EXCHANGEREFERENCENUMBER";
 							loLdcommon.moDataadapter = new OracleDataAdapter(lcstring, loLdcommon.gcConn);
@@ -415,19 +400,19 @@ namespace exportdemat
 
 						// EMAILID from the exchange parameters is padded to at least 8 characters.
 						// This value is not used in the record below.
-						lcEmailid = Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]).PadRight(8, ' ');
-						lccuupstockqty = string.Format(StringTable.Get(63598), Convert.ToDouble(tblDataTable.Rows[j][StringTable.Get(167370)])).Trim();
+						lcEmailid = Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]).PadRight(8, ' ');
+						lcQuantity = string.Format(StringTable.Get(63598), Convert.ToDouble(tblDataTable.Rows[j][StringTable.Get(167370)])).Trim();
 						lcReferenceno = tblDataTable.Rows[j][StringTable.Get(167397)].ToString().Trim().PadRight(16, ' ');
 
 						// The sequence number of the file this row went into is stored per row. It
 						// is bound as the exchangecode parameter when the rows are marked as sent,
 						// so this list must stay index-aligned with the holder and reference
 						// lists.
-						loDemataccNoList.Add(Convert.ToInt64(lcSequencenoNsdl));
+						loSequencenoList.Add(Convert.ToInt64(lcSequencenoNsdl));
 
 						if (tnCommonFileformat == 0)
 						{
-							lcPledgerecord = "1" + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167509)]).Trim() + StringTable.Get(173149) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(168135)]).Trim() + StringTable.Get(173240) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167186)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167197)]).Trim() + StringTable.Get(167709) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(23264)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(23289)]).Trim() + StringTable.Get(167744) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167775)]) + StringTable.Get(173269) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167397)]) + StringTable.Get(173306) + lccuupstockqty + StringTable.Get(173347) + DateTime.Now.ToString(StringTable.Get(168064));
+							lcPledgerecord = "1" + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167509)]).Trim() + StringTable.Get(173149) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(168135)]).Trim() + StringTable.Get(173240) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167186)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167197)]).Trim() + StringTable.Get(167709) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(23264)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(23289)]).Trim() + StringTable.Get(167744) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167775)]) + StringTable.Get(173269) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167397)]) + StringTable.Get(173306) + lcQuantity + StringTable.Get(173347) + DateTime.Now.ToString(StringTable.Get(168064));
 							// When direct payin is set, the terminator is the same as for a
 							// non-direct export, whatever the direct-export flag is.
 							if (tnDirectPayin == 0)
@@ -450,7 +435,7 @@ namespace exportdemat
 						{
 							// The common CSV format numbers its lines from 000001 within each
 							// file. lnLineno is reset to 1 whenever a new file is opened.
-							objStreamWriter.WriteLine(lcSequencenoNsdl + "," + loLdcommon.gcUserid + ",7S," + lnLineno.ToString().PadLeft(6, '0') + StringTable.Get(134329) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167186)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167197)]).Trim() + "," + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167775)]) + "," + lccuupstockqty + StringTable.Get(134329) + lcPreviousdpid + lcPreviousclid + StringTable.Get(173846) + tdExecutiondate.ToString(StringTable.Get(79290)) + StringTable.Get(173863) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(168135)]).Trim() + StringTable.Get(174011));
+							objStreamWriter.WriteLine(lcSequencenoNsdl + "," + loLdcommon.gcUserid + ",7S," + lnLineno.ToString().PadLeft(6, '0') + StringTable.Get(134329) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167186)]).Trim() + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167197)]).Trim() + "," + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(167775)]) + "," + lcQuantity + StringTable.Get(134329) + lcPreviousdpid + lcPreviousclid + StringTable.Get(173846) + tdExecutiondate.ToString(StringTable.Get(79290)) + StringTable.Get(173863) + Convert.ToString(tblDataTable.Rows[j][StringTable.Get(168135)]).Trim() + StringTable.Get(174011));
 							lnLineno++;
 						}
 						i = i + 1;
@@ -565,11 +550,11 @@ namespace exportdemat
 						// For the INR group the EMAILID parameter is written, and for other groups
 						// OUTPUTPATH is written. Further fields switch on a comparison of a row
 						// column against the same constant.
-						objStreamWriter.WriteLine(Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) == "INR" ? Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) : Convert.ToString(tblwinitparam.Rows[0]["OUTPUTPATH"]).Trim()) + ",," + Convert.ToString(tblexport.Rows[j][StringTable.Get(178841)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(178862) + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]) : StringTable.Get(178906)) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblwinitparam.Rows[0][StringTable.Get(178911)]) == StringTable.Get(22542) ? Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) : Convert.ToString(tblwinitparam.Rows[0]["OUTPUTPATH"]).Trim()) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]).Trim()) + StringTable.Get(178934));
+						objStreamWriter.WriteLine(Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) == "INR" ? Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) : Convert.ToString(tblExchangeparam.Rows[0]["OUTPUTPATH"]).Trim()) + ",," + Convert.ToString(tblexport.Rows[j][StringTable.Get(178841)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(178862) + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]) : StringTable.Get(178906)) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblExchangeparam.Rows[0][StringTable.Get(178911)]) == StringTable.Get(22542) ? Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) : Convert.ToString(tblExchangeparam.Rows[0]["OUTPUTPATH"]).Trim()) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]).Trim()) + StringTable.Get(178934));
 					}
 					else
 					{
-						objStreamWriter.WriteLine(Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) == "INR" ? Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) : Convert.ToString(tblwinitparam.Rows[0]["OUTPUTPATH"]).Trim()) + StringTable.Get(178941) + Convert.ToString(tblexport.Rows[j][StringTable.Get(178841)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(178862) + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]) : StringTable.Get(178906)) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblwinitparam.Rows[0][StringTable.Get(178911)]) == StringTable.Get(22542) ? Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) : Convert.ToString(tblwinitparam.Rows[0]["OUTPUTPATH"]).Trim()) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]).Trim()) + StringTable.Get(178862) + Convert.ToString(tblexport.Rows[j][StringTable.Get(168135)]) + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(178972)]).Trim() + StringTable.Get(178983));
+						objStreamWriter.WriteLine(Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178702)]) == "INR" ? Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) : Convert.ToString(tblExchangeparam.Rows[0]["OUTPUTPATH"]).Trim()) + StringTable.Get(178941) + Convert.ToString(tblexport.Rows[j][StringTable.Get(178841)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(178862) + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]) : StringTable.Get(178906)) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblExchangeparam.Rows[0][StringTable.Get(178911)]) == StringTable.Get(22542) ? Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) : Convert.ToString(tblExchangeparam.Rows[0]["OUTPUTPATH"]).Trim()) + "," + (Convert.ToString(tblexport.Rows[j][StringTable.Get(178871)]) == StringTable.Get(22542) ? StringTable.Get(178906) : Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]).Trim()) + StringTable.Get(178862) + Convert.ToString(tblexport.Rows[j][StringTable.Get(168135)]) + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(178972)]).Trim() + StringTable.Get(178983));
 					}
 					i = i + 1;
 				}
@@ -644,11 +629,11 @@ namespace exportdemat
 						{
 							// The invocation file name includes the EMAILID exchange parameter as
 							// well as the group and execution date.
-							lcExportfile = cstrfilepath + StringTable.Get(179429) + lcGrosslevel + StringTable.Get(23948) + Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) + StringTable.Get(23948) + tdExecutiondate.ToString("dd-MM-yy") + ".txt";
+							lcExportfile = cstrfilepath + StringTable.Get(179429) + lcGrosslevel + StringTable.Get(23948) + Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) + StringTable.Get(23948) + tdExecutiondate.ToString("dd-MM-yy") + ".txt";
 						}
 						else
 						{
-							lcExportfile = cstrfilepath + StringTable.Get(179438) + lcGrosslevel + StringTable.Get(23948) + Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) + StringTable.Get(23948) + tdExecutiondate.ToString("dd-MM-yy") + ".txt";
+							lcExportfile = cstrfilepath + StringTable.Get(179438) + lcGrosslevel + StringTable.Get(23948) + Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) + StringTable.Get(23948) + tdExecutiondate.ToString("dd-MM-yy") + ".txt";
 						}
 						try
 						{
@@ -668,7 +653,7 @@ namespace exportdemat
 						tblfilemailid.Rows.Add(loDatarow);
 					}
 
-					objStreamWriter.WriteLine(Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) + "," + Convert.ToString(tblwinitparam.Rows[0]["EMAILID"]) + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]) + StringTable.Get(79285) + Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(179451));
+					objStreamWriter.WriteLine(Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) + "," + Convert.ToString(tblExchangeparam.Rows[0]["EMAILID"]) + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(23102)]) + StringTable.Get(79285) + Convert.ToString(tblexport.Rows[j][StringTable.Get(167775)]).Trim() + "," + Convert.ToString(tblexport.Rows[j][StringTable.Get(167370)]).Trim() + StringTable.Get(179451));
 					i = i + 1;
 				}
 
@@ -685,7 +670,7 @@ namespace exportdemat
 				if (tcHoldernumberList.Count > 0)
 				{
 					loSqlTransaction = loLdcommon.gcConn.BeginTransaction();
-					objOleDBCommand.Transaction = loSqlTransaction;
+					loOraclecmd.Transaction = loSqlTransaction;
 					// All three parameters are declared NChar but receive arrays of long. They are
 					// bound by position in the order added: exchangecode, holdernumber, CLID. The
 					// CLID parameter carries the exchange reference numbers.
@@ -702,16 +687,16 @@ namespace exportdemat
 					lcstring += StringTable.Get(169784);
 					lcstring += StringTable.Get(169909);
 
-					objOleDBCommand.CommandText = lcstring;
+					loOraclecmd.CommandText = lcstring;
 					// Array binding runs the statement once for each collected row in a single
 					// round trip. All three arrays must therefore have exactly
 					// tcHoldernumberList.Count entries.
-					objOleDBCommand.ArrayBindCount = Convert.ToInt32(tcHoldernumberList.Count);
-					objOleDBCommand.Parameters.Clear();
-					objOleDBCommand.Parameters.Add(loParameter3).Value = loDemataccNoList.ToArray();
-					objOleDBCommand.Parameters.Add(loParameter1).Value = tcHoldernumberList.ToArray();
-					objOleDBCommand.Parameters.Add(loParameter2).Value = tcExchangerefnoList.ToArray();
-					objOleDBCommand.ExecuteNonQuery();
+					loOraclecmd.ArrayBindCount = tcHoldernumberList.Count;
+					loOraclecmd.Parameters.Clear();
+					loOraclecmd.Parameters.Add(loParameter3).Value = loSequencenoList.ToArray();
+					loOraclecmd.Parameters.Add(loParameter1).Value = tcHoldernumberList.ToArray();
+					loOraclecmd.Parameters.Add(loParameter2).Value = tcExchangerefnoList.ToArray();
+					loOraclecmd.ExecuteNonQuery();
 
 					// A second table is updated with the same bound arrays inside the same
 					// transaction, so both tables commit together or roll back together.
@@ -725,13 +710,13 @@ namespace exportdemat
 					lcstring += StringTable.Get(170245);
 					lcstring += StringTable.Get(170375);
 
-					objOleDBCommand.CommandText = lcstring;
-					objOleDBCommand.ArrayBindCount = Convert.ToInt32(tcHoldernumberList.Count);
-					objOleDBCommand.Parameters.Clear();
-					objOleDBCommand.Parameters.Add(loParameter3).Value = loDemataccNoList.ToArray();
-					objOleDBCommand.Parameters.Add(loParameter1).Value = tcHoldernumberList.ToArray();
-					objOleDBCommand.Parameters.Add(loParameter2).Value = tcExchangerefnoList.ToArray();
-					objOleDBCommand.ExecuteNonQuery();
+					loOraclecmd.CommandText = lcstring;
+					loOraclecmd.ArrayBindCount = tcHoldernumberList.Count;
+					loOraclecmd.Parameters.Clear();
+					loOraclecmd.Parameters.Add(loParameter3).Value = loSequencenoList.ToArray();
+					loOraclecmd.Parameters.Add(loParameter1).Value = tcHoldernumberList.ToArray();
+					loOraclecmd.Parameters.Add(loParameter2).Value = tcExchangerefnoList.ToArray();
+					loOraclecmd.ExecuteNonQuery();
 
 					loParameter1?.Dispose();
 					loParameter3?.Dispose();
@@ -750,9 +735,9 @@ namespace exportdemat
 				loSqlTransaction?.Dispose();
 				loSqlTransaction = null;
 
-				objOleDBCommand.Parameters.Clear();
-				objOleDBCommand?.Dispose();
-				objOleDBCommand = null;
+				loOraclecmd.Parameters.Clear();
+				loOraclecmd?.Dispose();
+				loOraclecmd = null;
 
 				// The success message set earlier is replaced here with the final message from the
 				// string table.
@@ -768,8 +753,8 @@ namespace exportdemat
 				tblDataTable?.Dispose();
 				tblDataTable = null;
 
-				tblwinitparam?.Dispose();
-				tblwinitparam = null;
+				tblExchangeparam?.Dispose();
+				tblExchangeparam = null;
 
 				tblexport?.Dispose();
 				tblexport = null;
@@ -780,11 +765,11 @@ namespace exportdemat
 
 				tcHoldernumberList?.Clear();
 				tcExchangerefnoList?.Clear();
-				loDemataccNoList?.Clear();
+				loSequencenoList?.Clear();
 
 				tcHoldernumberList = null;
 				tcExchangerefnoList = null;
-				loDemataccNoList = null;
+				loSequencenoList = null;
 
 				if (loLdcommon.gcConn.State == ConnectionState.Open)
 				{
@@ -833,7 +818,7 @@ namespace exportdemat
 			}
 			finally
 			{
-				objOleDBCommand?.Dispose();
+				loOraclecmd?.Dispose();
 				loLdcommon.moDataadapter?.Dispose();
 				loLdcommon.moDataadapter = null;
 				loLdcommon.gcConn?.Dispose();
