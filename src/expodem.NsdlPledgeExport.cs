@@ -61,14 +61,6 @@ public partial class expodem : BLL.BllDisposable
             }
             catch (Exception e)
             {
-                string lcErradriveinfo;
-
-                lcErradriveinfo = string.Empty;
-                if (Regex.IsMatch(e.StackTrace, @":line \d+"))
-                {
-                    if (Regex.Match(e.StackTrace, @":line \d+").Index > 0)
-                        Convert.ToString(e.StackTrace.Substring(e.StackTrace.IndexOf(":line ", 0) + 6));
-                }
                 loLdcommon.gcErrormessage = "Error In Folder Path " + lcFilepath + ".Please, contact Developers for this issue. ";
                 loLdcommon.WriteToErrorLog(@"exportpledge/create file in folder", e.StackTrace, loLdcommon.gcErrormessage, "", "", tcErrorfile);
 
@@ -78,9 +70,8 @@ public partial class expodem : BLL.BllDisposable
 
             }
 
-            DataTable tblOutFile = new DataTable();
-            string lcFilename = "select * from objectexchangecode where exchangecode = '" + Convert.ToString(tcExchangecode).Replace("'", "''") + "' and financialyear = '" + Convert.ToString(loLdcommon.gcFinancialyear).Replace("'", "''") + "' ";
-            tblOutFile = loLdAddon.getExchangeparameter(1, 1, lcFilename, "", tcBackend, "exportpledge", tcExchangecode, tcExchangeoperation, loLdcommon);
+            string lcCriteria = "select * from objectexchangecode where exchangecode = '" + tcExchangecode.Replace("'", "''") + "' and financialyear = '" + loLdcommon.gcFinancialyear.Replace("'", "''") + "' ";
+            DataTable tblExchangeparam = loLdAddon.getExchangeparameter(1, 1, lcCriteria, "", tcBackend, "exportpledge", tcExchangecode, tcExchangeoperation, loLdcommon);
             // Helper calls report success with a message that begins with "OK".
             if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
             {
@@ -92,15 +83,13 @@ public partial class expodem : BLL.BllDisposable
 
             DataTable tblinformation = new DataTable();
 
-            string tcSql = "";
             // This query returns no rows. It only gives tblinformation its filename column, which
             // later collects the paths of the files created.
-            tcSql = " select cast(null as varchar2(500)) filename from dual where 1 = 2 ";
+            string tcSql = " select cast(null as varchar2(500)) filename from dual where 1 = 2 ";
             loLdcommon.moDataadapter = new OracleDataAdapter(tcSql, loLdcommon.gcConn);
             loLdcommon.moDataadapter.Fill(tblinformation);
 
-            DataTable tnOutPutTable;
-            tnOutPutTable = new DataTable();
+            DataTable tnOutPutTable = new DataTable();
 
             tcSql = "";
             tcSql = tcSql +
@@ -180,7 +169,7 @@ public partial class expodem : BLL.BllDisposable
             loPledgeadapter.SelectCommand.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
             loPledgeadapter.SelectCommand.Parameters.Add("pledgordpid", tcPledgordpid);
             loLdcommon.moDataadapter = loPledgeadapter;
-            int iRec = loLdcommon.moDataadapter.Fill(tnOutPutTable);
+            loLdcommon.moDataadapter.Fill(tnOutPutTable);
 
 
                 if (tnOutPutTable.Rows.Count == 0)
@@ -217,8 +206,8 @@ public partial class expodem : BLL.BllDisposable
                 DataRow row = null;
                 if (tnRowTot != 0)
                 {
-                    int recordno = 1;
-                    DataTable tblpickepbatch = loLdAddon.getslipbook(1, 1, "", "select * from pickingbtchnobook where exchangecode = '" + Convert.ToString(tcExchangecode).Replace("'", "''") + "'", "", loLdcommon);
+                    int lnBatchno = 1;
+                    DataTable tblpickepbatch = loLdAddon.getslipbook(1, 1, "", "select * from pickingbtchnobook where exchangecode = '" + tcExchangecode.Replace("'", "''") + "'", "", loLdcommon);
                     if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                     {
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -237,7 +226,7 @@ public partial class expodem : BLL.BllDisposable
                     // The first batch number comes from the counter row in the same way. For
                     // example, lefthandside 10000000 with pickingnumber 41 gives record number
                     // 10000041, and the stored pickingnumber becomes 42.
-                    recordno = Convert.ToInt32(tblpickepbatch.Rows[0]["lefthandside"]) + Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]);
+                    lnBatchno = Convert.ToInt32(tblpickepbatch.Rows[0]["lefthandside"]) + Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]);
                     tblpickepbatch.Rows[0]["pickingnumber"] = Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]) + 1;
 
 
@@ -253,12 +242,12 @@ public partial class expodem : BLL.BllDisposable
                     cmd.CommandText = cmd.CommandText + " and exchange = :exchange and segment = :segment ";
                     cmd.Parameters.Add("pickingnumber", Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]));
 
-                    OracleParameter loOraparamfirmnumber = cmd.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
+                    cmd.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
                     cmd.Parameters.Add("exchangecode", tblpickepbatch.Rows[0]["exchangecode"]);
                     cmd.Parameters.Add("lefthandside", tblpickepbatch.Rows[0]["lefthandside"]);
-                    OracleParameter loOraparamExchangecode = cmd.Parameters.Add("exchange", tblpickepbatch.Rows[0]["exchange"]);
-                    OracleParameter loOraparamSegment = cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
-                    int ExecuteNonQuery = cmd.ExecuteNonQuery();
+                    cmd.Parameters.Add("exchange", tblpickepbatch.Rows[0]["exchange"]);
+                    cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
+                    cmd.ExecuteNonQuery();
                     transaction.Commit();
                     transaction = null;
 
@@ -304,17 +293,17 @@ public partial class expodem : BLL.BllDisposable
                         // Fixed-width header: an 8-digit batch number, a record type, a code, a
                         // flag, a 6-digit record count, today's date, and the user id cut or
                         // padded to exactly 8 characters.
-                        loStreamWriter.WriteLine(recordno.ToString().Trim().PadLeft(8, '0')
+                        loStreamWriter.WriteLine(lnBatchno.ToString().Trim().PadLeft(8, '0')
                      + @"0005402"
                      + lcExchangecode.Trim().ToUpper()
-                     + ((Convert.ToInt16(tnOutPutTable.Rows[0]["clmetype"]) == 1) ? "N00011" : (Convert.ToInt16(tblOutFile.Rows[0]["istestrun"]) == 1) ? "N00011" :
+                     + ((Convert.ToInt16(tnOutPutTable.Rows[0]["clmetype"]) == 1) ? "N00011" : (Convert.ToInt16(tblExchangeparam.Rows[0]["istestrun"]) == 1) ? "N00011" :
                      (Convert.ToInt16(tnOutPutTable.Rows[0]["cldpm"]) == 1) ? "N00011" : "N00001")
 
                      + lnTotRowsInFile.ToString().Trim().PadLeft(6, '0') + DateTime.Now.ToString("yyyyMMdd")
                      + loLdcommon.gcUserid.Trim().PadRight(8, ' ').Substring(0, 8)
-                     + ((Convert.ToInt16(tnOutPutTable.Rows[0]["cldpm"]) == 1) ? Convert.ToString(tblOutFile.Rows[0]["custodianid"]).Trim().PadRight(8, ' ')
-                     : (Convert.ToInt16(tnOutPutTable.Rows[0]["clmetype"]) == 1) ? Convert.ToString(tblOutFile.Rows[0]["participantcode"]).Trim().PadRight(8, ' ') :
-                        Convert.ToString(tblOutFile.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')) + "  ");
+                     + ((Convert.ToInt16(tnOutPutTable.Rows[0]["cldpm"]) == 1) ? Convert.ToString(tblExchangeparam.Rows[0]["custodianid"]).Trim().PadRight(8, ' ')
+                     : (Convert.ToInt16(tnOutPutTable.Rows[0]["clmetype"]) == 1) ? Convert.ToString(tblExchangeparam.Rows[0]["participantcode"]).Trim().PadRight(8, ' ') :
+                        Convert.ToString(tblExchangeparam.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')) + "  ");
                     }
                     else
                     {
@@ -323,15 +312,15 @@ public partial class expodem : BLL.BllDisposable
                         loStreamWriter.WriteLine(@"TRANSACTIONNUMBER,UserID,COUNTERNUMBER,SGBV,TOTALINSTRUCTIONS,HeaderRecordDate,HeaderRecordTime,PLEDGEECMID,PLEDGEEMEMBERID,PLEDGORDPID,ACCOUNTEFFECTIVEDATE,ACCOUNTEFFECTIVETIME,REJECTEDRECORDTIMESTAMP,TRANSACTIONTYPE,EXECUTIONDATE,PLEDGOREXECUTINGID,PLEDGOREXECUTINGNAME,ACCOUNTID,ISIN,QUANTITY,EARMARKINGSATHIST,EVENTNUMBER,INSTRUCTIONSTATUS,AGREEMENTNUMBER");
                     }
 
-                    int ilRows = tnOutPutTable.Rows.Count;
+                    int lnRecordcount = tnOutPutTable.Rows.Count;
 
-                    int iltotrows = 0;
+                    int lnExportedcount = 0;
                     string lcaccountnumber = string.Empty;
 
                     double totalquantity = 0;
-                    int llrecnotrn = 0;
-                    int loRowNumber = 1;
-                    int loldExecutiondate = -1;
+                    int lnFilerecords = 0;
+                    int lnRownumber = 1;
+                    int lnPrevclmetype = -1;
                     string stotalquantity = string.Empty;
 
 
@@ -339,9 +328,9 @@ public partial class expodem : BLL.BllDisposable
                     {
                         // A new batch file starts when the clmetype value changes between
                         // consecutive rows or when 5000 detail records have gone into the current
-                        // file. The first row never triggers this, because loldExecutiondate
+                        // file. The first row never triggers this, because lnPrevclmetype
                         // starts at -1.
-                        if ((loldExecutiondate != -1 && loldExecutiondate != Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"])) || llrecnotrn == 5000)
+                        if ((lnPrevclmetype != -1 && lnPrevclmetype != Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"])) || lnFilerecords == 5000)
                         {
                             if (tnCommonfileformat == 0)
                             {
@@ -350,7 +339,7 @@ public partial class expodem : BLL.BllDisposable
                                 // 12.5 becomes "12500", written as "000000000000012500".
                                 stotalquantity = (totalquantity * 1000).ToString().Trim();
                                 stotalquantity = stotalquantity.PadLeft(18, '0');
-                                loStreamWriter.WriteLine(recordno.ToString().Trim().PadLeft(8, '0')
+                                loStreamWriter.WriteLine(lnBatchno.ToString().Trim().PadLeft(8, '0')
                                    + @"0005506"
                                    + "".PadLeft(36, '0')
                                    + " ".PadLeft(15, ' ')
@@ -365,10 +354,10 @@ public partial class expodem : BLL.BllDisposable
                             if (loStreamWriter != null)
                             {
                                 loStreamWriter.Close();
-                                string t = loLdcommon.setUserImportFilesstat(tdExecutiondate, "Export Client Pledge Instruction", tcBatchfileName, tcExchangecode, "", 0, ilRows, iltotrows, new System.IO.FileInfo(tcBatchfileName).Length, System.IO.File.GetLastWriteTime(tcBatchfileName), 0, 0);
+                                loLdcommon.setUserImportFilesstat(tdExecutiondate, "Export Client Pledge Instruction", tcBatchfileName, tcExchangecode, "", 0, lnRecordcount, lnExportedcount, new System.IO.FileInfo(tcBatchfileName).Length, System.IO.File.GetLastWriteTime(tcBatchfileName), 0, 0);
                             }
-                            llrecnotrn = 0;
-                            loRowNumber = 1;
+                            lnFilerecords = 0;
+                            lnRownumber = 1;
                             totalquantity = 0;
 
                             if (tnCommonfileformat == 0)
@@ -398,7 +387,7 @@ public partial class expodem : BLL.BllDisposable
                             // reset from the row's totalrecordsread. When the split is caused by
                             // the 5000 limit, the count drops by the 5000 records just written.
                             // For example, 12000 rows give headers of 5000, 5000 and 2000.
-                            if (loldExecutiondate != Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]))
+                            if (lnPrevclmetype != Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]))
                             {
                                 tnRowTot = Convert.ToInt32(tnOutPutTable.Rows[irow]["totalrecordsread"]);
                             }
@@ -414,7 +403,7 @@ public partial class expodem : BLL.BllDisposable
                             // plus pickingnumber. The counter is then incremented in memory and
                             // saved at once in its own committed transaction, so a number already
                             // used is not issued again even if a later step fails.
-                            recordno = Convert.ToInt32(tblpickepbatch.Rows[0]["lefthandside"]) + Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]);
+                            lnBatchno = Convert.ToInt32(tblpickepbatch.Rows[0]["lefthandside"]) + Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]);
                             tblpickepbatch.Rows[0]["pickingnumber"] = Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]) + 1;
 
                             cmd.CommandType = CommandType.Text;
@@ -428,12 +417,12 @@ public partial class expodem : BLL.BllDisposable
                             // same command object is reused for every batch.
                             cmd.Parameters.Clear();
                             cmd.Parameters.Add("pickingnumber", Convert.ToInt32(tblpickepbatch.Rows[0]["pickingnumber"]));
-                            loOraparamfirmnumber = cmd.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
+                            cmd.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
                             cmd.Parameters.Add("exchangecode", tblpickepbatch.Rows[0]["exchangecode"]);
                             cmd.Parameters.Add("lefthandside", tblpickepbatch.Rows[0]["lefthandside"]);
-                            loOraparamExchangecode = cmd.Parameters.Add("exchange", tblpickepbatch.Rows[0]["exchange"]);
-                            loOraparamSegment = cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
-                            ExecuteNonQuery = cmd.ExecuteNonQuery();
+                            cmd.Parameters.Add("exchange", tblpickepbatch.Rows[0]["exchange"]);
+                            cmd.Parameters.Add("segment", tblpickepbatch.Rows[0]["segment"]);
+                            cmd.ExecuteNonQuery();
                             transaction.Commit();
                             transaction = null;
 
@@ -442,45 +431,45 @@ public partial class expodem : BLL.BllDisposable
 
                             if (tnCommonfileformat == 0)
                             {
-                                loStreamWriter.WriteLine(recordno.ToString().Trim().PadLeft(8, '0')
+                                loStreamWriter.WriteLine(lnBatchno.ToString().Trim().PadLeft(8, '0')
                              + @"0005402"
                              + lcExchangecode.Trim().ToUpper()
-                             + ((Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]) == 1) ? "N00011" : (Convert.ToInt16(tblOutFile.Rows[0]["istestrun"]) == 1) ? "N00011" :
+                             + ((Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]) == 1) ? "N00011" : (Convert.ToInt16(tblExchangeparam.Rows[0]["istestrun"]) == 1) ? "N00011" :
                              (Convert.ToInt16(tnOutPutTable.Rows[0]["cldpm"]) == 1) ? "N00011" : "N00001")
 
                              + lnTotRowsInFile.ToString().Trim().PadLeft(6, '0') + DateTime.Now.ToString("yyyyMMdd")
                              + loLdcommon.gcUserid.Trim().PadRight(8, ' ').Substring(0, 8)
-                             + ((Convert.ToInt16(tnOutPutTable.Rows[irow]["cldpm"]) == 1) ? Convert.ToString(tblOutFile.Rows[0]["custodianid"]).Trim().PadRight(8, ' ')
-                             : (Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]) == 1) ? Convert.ToString(tblOutFile.Rows[0]["participantcode"]).Trim().PadRight(8, ' ') :
-                                Convert.ToString(tblOutFile.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')) + "  ");
+                             + ((Convert.ToInt16(tnOutPutTable.Rows[irow]["cldpm"]) == 1) ? Convert.ToString(tblExchangeparam.Rows[0]["custodianid"]).Trim().PadRight(8, ' ')
+                             : (Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]) == 1) ? Convert.ToString(tblExchangeparam.Rows[0]["participantcode"]).Trim().PadRight(8, ' ') :
+                                Convert.ToString(tblExchangeparam.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')) + "  ");
                             }
                         }
                         lcaccountnumber = tnOutPutTable.Rows[irow]["custcntctid"].ToString().Trim();
                         // Each instruction is tagged with the batch number of the file it went
                         // into. This list is later written to totalrecordsgenerated, index-aligned
                         // with the serial numbers.
-                        tntotalrecords.Add(recordno);
-                        loldExecutiondate = Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]);
+                        tntotalrecords.Add(lnBatchno);
+                        lnPrevclmetype = Convert.ToInt16(tnOutPutTable.Rows[irow]["clmetype"]);
                         // The per-row quantity is scaled by 1000 and zero-padded to 18 characters,
                         // in the same way as the trailer total.
                         stotalquantity = (Convert.ToDouble(tnOutPutTable.Rows[irow]["tavi"]) * 1000).ToString().Trim();
                         stotalquantity = stotalquantity.PadLeft(18, '0');
 
                         short lnCldpm = Convert.ToInt16(tnOutPutTable.Rows[irow]["cldpm"]);
-                        bool llMessageoption = Convert.ToString(tblOutFile.Rows[0]["messageoption"]) == "Y";
-                        short lnTestrun = Convert.ToInt16(tblOutFile.Rows[0]["istestrun"]);
+                        bool llMessageoption = Convert.ToString(tblExchangeparam.Rows[0]["messageoption"]) == "Y";
+                        short lnTestrun = Convert.ToInt16(tblExchangeparam.Rows[0]["istestrun"]);
                         // The participant field is blanked for test runs on non-cldpm rows whose
                         // clmetype is not 1, and for cldpm rows in a test run with message option
                         // Y.
-                        bool llBlankparticipant = (lnTestrun == 1 && lnCldpm == 0 && loldExecutiondate != 1)
+                        bool llBlankparticipant = (lnTestrun == 1 && lnCldpm == 0 && lnPrevclmetype != 1)
                             || (lnCldpm == 1 && llMessageoption && lnTestrun == 1);
 
                         if (tnCommonfileformat == 0)
                         {
                             // Fixed-width detail record. Field widths come from fixed pads, so any
                             // change in a value's length shifts every field after it.
-                            loStreamWriter.WriteLine(recordno.ToString().Trim().PadLeft(8, '0') + @"0005501"
-                    + loRowNumber.ToString().Trim().PadLeft(6, '0') + @"C"
+                            loStreamWriter.WriteLine(lnBatchno.ToString().Trim().PadLeft(8, '0') + @"0005501"
+                    + lnRownumber.ToString().Trim().PadLeft(6, '0') + @"C"
                     + ((lnCldpm == 0) ? " ".PadLeft(14, ' ') :
                        Convert.ToString(tnOutPutTable.Rows[irow]["achn"]).PadLeft(14, '0'))
                        + Convert.ToString(tnOutPutTable.Rows[irow]["feval"]).Trim()
@@ -505,18 +494,18 @@ public partial class expodem : BLL.BllDisposable
                        + ((lnCldpm == 1 && llMessageoption && lnTestrun == 1)
                             ? " ".PadRight(8, ' ')
                             : Convert.ToString(tnOutPutTable.Rows[irow]["dami"]).Trim())
-                       + ((lnCldpm != 0 && loldExecutiondate != 1)
+                       + ((lnCldpm != 0 && lnPrevclmetype != 1)
                             ? ((llMessageoption && lnTestrun == 1) ? "N00002" : "0005501")
                             : "N00001")
                        + (llBlankparticipant
                             ? " ".PadRight(8, ' ')
-                            : Convert.ToString(tblOutFile.Rows[0]["participantcode"]).Trim().PadRight(8, ' '))
+                            : Convert.ToString(tblExchangeparam.Rows[0]["participantcode"]).Trim().PadRight(8, ' '))
                        + ((lnCldpm != 1 && llMessageoption)
-                            ? Convert.ToString(tblOutFile.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')
-                            : Convert.ToString(tblOutFile.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
+                            ? Convert.ToString(tblExchangeparam.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')
+                            : Convert.ToString(tblExchangeparam.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
                        + ((lnCldpm != 0 && llMessageoption && (lnTestrun != 0 || lnCldpm != 1))
                             ? Convert.ToString(tnOutPutTable.Rows[irow]["hvnr"])
-                            : Convert.ToString(tblOutFile.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
+                            : Convert.ToString(tblExchangeparam.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
                        + Convert.ToString(tnOutPutTable.Rows[irow]["cozm"])
                        + ((tcExchangeoperation.Trim() == "PLG") ? "N00001"
                             : (tcExchangeoperation.Trim() == "UPL") ? "0005501"
@@ -524,7 +513,7 @@ public partial class expodem : BLL.BllDisposable
                             : (tcExchangeoperation.Trim() == "CLS") ? "N00011"
                             : (tcExchangeoperation.Trim() == "CNF") ? "N00011"
                             : "N00000")
-                       + ((loldExecutiondate == 1)
+                       + ((lnPrevclmetype == 1)
                             ? "N00001"
                             : Convert.ToString(tnOutPutTable.Rows[irow]["clmeref"]).Trim().PadLeft(2, '0'))
                        + " ".PadLeft(12, ' ')
@@ -538,9 +527,9 @@ public partial class expodem : BLL.BllDisposable
                         {
                             // The CSV fields are not quoted, so a value that contains a comma
                             // would split into extra columns.
-                            loStreamWriter.WriteLine(recordno.ToString().PadLeft(8, '0')
+                            loStreamWriter.WriteLine(lnBatchno.ToString().PadLeft(8, '0')
                            + "," + loLdcommon.gcUserid
-                           + "," + loRowNumber.ToString().PadLeft(6, '0')
+                           + "," + lnRownumber.ToString().PadLeft(6, '0')
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["dami"]).Trim()
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["feval"]).Trim()
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["isin"])
@@ -549,30 +538,30 @@ public partial class expodem : BLL.BllDisposable
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["dbid"]).Trim()
                            + "," + tdExecutiondate.ToString("yyyyMMdd")
                            + "," + ((Convert.ToString(tnOutPutTable.Rows[irow]["custodianflag"]) == "Y")
-                                ? Convert.ToString(tblOutFile.Rows[0]["custodianid"]).Trim()
+                                ? Convert.ToString(tblExchangeparam.Rows[0]["custodianid"]).Trim()
                                 : Convert.ToString(tnOutPutTable.Rows[irow]["cozm"]))
                            + "," + ((lnCldpm != 1 && llMessageoption)
-                                ? Convert.ToString(tblOutFile.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')
-                                : Convert.ToString(tblOutFile.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
+                                ? Convert.ToString(tblExchangeparam.Rows[0]["clmintype"]).Trim().PadRight(8, ' ')
+                                : Convert.ToString(tblExchangeparam.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
                            + "," + (llBlankparticipant
                                 ? " ".PadRight(8, ' ')
-                                : Convert.ToString(tblOutFile.Rows[0]["participantcode"]).Trim().PadRight(8, ' '))
+                                : Convert.ToString(tblExchangeparam.Rows[0]["participantcode"]).Trim().PadRight(8, ' '))
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["earmarkingremarks"])
                            + "," + ((lnCldpm != 0 && llMessageoption && (lnTestrun != 0 || lnCldpm != 1))
                                 ? Convert.ToString(tnOutPutTable.Rows[irow]["hvnr"])
-                                : Convert.ToString(tblOutFile.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
+                                : Convert.ToString(tblExchangeparam.Rows[0]["memberid"]).Trim().PadRight(8, ' '))
                            + "," + Convert.ToString(tnOutPutTable.Rows[irow]["eventnumber"])
                            + "," + lcaccountnumber
-                           + "," + ((lnCldpm != 0 && loldExecutiondate != 1)
+                           + "," + ((lnCldpm != 0 && lnPrevclmetype != 1)
                                 ? ((llMessageoption && lnTestrun == 1) ? "TESTED" : "ACCEPTED")
                                 : "INITIATED")
                            + ",");
 
                         }
-                        iltotrows = iltotrows + 1;
-                        loRowNumber = loRowNumber + 1;
+                        lnExportedcount = lnExportedcount + 1;
+                        lnRownumber = lnRownumber + 1;
                         totalquantity = totalquantity + Convert.ToDouble(tnOutPutTable.Rows[irow]["tavi"]);
-                        llrecnotrn = llrecnotrn + 1;
+                        lnFilerecords = lnFilerecords + 1;
                     }
 
                     // The trailer for the last open file is written here, after the loop.
@@ -580,7 +569,7 @@ public partial class expodem : BLL.BllDisposable
                     {
                         stotalquantity = (totalquantity * 1000).ToString().Trim();
                         stotalquantity = stotalquantity.PadLeft(18, '0');
-                        loStreamWriter.WriteLine(recordno.ToString().Trim().PadLeft(8, '0')
+                        loStreamWriter.WriteLine(lnBatchno.ToString().Trim().PadLeft(8, '0')
                        + @"0005506"
                        + "".PadLeft(36, '0')
                        + " ".PadLeft(15, ' ')
@@ -593,13 +582,14 @@ public partial class expodem : BLL.BllDisposable
                        + stotalquantity);
                     }
 
-                    // Each closed file is logged with its size and write time. ilRows is the total
-                    // number of rows fetched, while iltotrows is the running count of rows written
-                    // so far.
+                    // Each closed file is logged with its size and write time. lnRecordcount is the
+                    // total number of rows fetched, while lnExportedcount is the running count of rows
+                    // written so far.
+
                     if (loStreamWriter != null)
                     {
                         loStreamWriter.Close();
-                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "Export Client Pledge Instruction", tcBatchfileName, tcExchangecode, "", 0, ilRows, iltotrows, new System.IO.FileInfo(tcBatchfileName).Length, System.IO.File.GetLastWriteTime(tcBatchfileName), 0, 0);
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "Export Client Pledge Instruction", tcBatchfileName, tcExchangecode, "", 0, lnRecordcount, lnExportedcount, new System.IO.FileInfo(tcBatchfileName).Length, System.IO.File.GetLastWriteTime(tcBatchfileName), 0, 0);
                     }
                     loLdcommon.gcErrormessage = "File(s)Created in Folder.";
 
@@ -620,8 +610,8 @@ public partial class expodem : BLL.BllDisposable
                     OracleParameter oraparamtotalrecordsgenerated = new OracleParameter("totalrecordsgenerated", OracleDbType.NChar);
                     OracleParameter oraparamChangedby = new OracleParameter("changedby", OracleDbType.NVarchar2);
                     OracleParameter oraparamFirmnumber = new OracleParameter("firmnumber", OracleDbType.NVarchar2);
-                    string[] lcChangedby = Enumerable.Repeat(Convert.ToString(loLdcommon.gcUserid), tnExchangecode.Count).ToArray();
-                    string[] lcFirmnumber = Enumerable.Repeat(Convert.ToString(loLdcommon.gcFirmnumber), tnExchangecode.Count).ToArray();
+                    string[] lcChangedby = Enumerable.Repeat(loLdcommon.gcUserid, tnExchangecode.Count).ToArray();
+                    string[] lcFirmnumber = Enumerable.Repeat(loLdcommon.gcFirmnumber, tnExchangecode.Count).ToArray();
 
                     tcSql = @" update ObjectExchangeCode  set status = 1, changedby = :changedby" +
                    ", totalrecordsgenerated = :totalrecordsgenerated" +
@@ -632,7 +622,7 @@ public partial class expodem : BLL.BllDisposable
 
                 // Array binding runs the update once per list element, which is why every bound
                 // array must have ArrayBindCount entries.
-                cmd.ArrayBindCount = Convert.ToInt32(tnExchangecode.Count);
+                cmd.ArrayBindCount = tnExchangecode.Count;
                     cmd.Parameters.Clear();
                     oraparamtotalrecordsgenerated.Value = tntotalrecords.ToArray();
                     oraparamtotalrecordsgenerated = cmd.Parameters.Add(oraparamtotalrecordsgenerated);
@@ -645,7 +635,7 @@ public partial class expodem : BLL.BllDisposable
                     oraparamFirmnumber.Value = lcFirmnumber;
                     oraparamFirmnumber = cmd.Parameters.Add(oraparamFirmnumber);
 
-                    int lnExecuteNonQuery = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
 
 
                     // The second update touches only today's pending rows, meaning status 0 with
@@ -658,7 +648,7 @@ public partial class expodem : BLL.BllDisposable
 
 
                     cmd.CommandText = tcSql;
-                    cmd.ArrayBindCount = Convert.ToInt32(tnExchangecode.Count);
+                    cmd.ArrayBindCount = tnExchangecode.Count;
                     cmd.Parameters.Clear();
                     oraparamtotalrecordsgenerated.Value = tntotalrecords.ToArray();
                     oraparamtotalrecordsgenerated = cmd.Parameters.Add(oraparamtotalrecordsgenerated);
@@ -671,7 +661,7 @@ public partial class expodem : BLL.BllDisposable
                     oraparamFirmnumber.Value = lcFirmnumber;
                     oraparamFirmnumber = cmd.Parameters.Add(oraparamFirmnumber);
 
-                    lnExecuteNonQuery = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     oraparamExchangecode?.Dispose();
                     oraparamObjectserialnumber?.Dispose();
                     oraparamtotalrecordsgenerated?.Dispose();
@@ -710,8 +700,8 @@ public partial class expodem : BLL.BllDisposable
                 tnObjectserialnumber = null;
 
 
-                tblOutFile?.Dispose();
-                tblOutFile = null;
+                tblExchangeparam?.Dispose();
+                tblExchangeparam = null;
 
                 tnOutPutTable?.Dispose();
                 tnOutPutTable = null;
@@ -726,15 +716,15 @@ public partial class expodem : BLL.BllDisposable
             {
                 // The line number is taken from the first ":line n" in the stack trace and stays 0
                 // when there is no debug information.
-                int LineNumber = 0;
+                int lnLineno = 0;
                 if (Regex.IsMatch(err.StackTrace, @":line \d+"))
                 {
                     if (Regex.Match(err.StackTrace, @":line \d+").Index > 0)
-                        LineNumber = Convert.ToInt32(Regex.Match(err.StackTrace.Substring(err.StackTrace.IndexOf(":line ", 0) + 6), @"^\d+").Value);
+                        lnLineno = Convert.ToInt32(Regex.Match(err.StackTrace.Substring(err.StackTrace.IndexOf(":line ", 0) + 6), @"^\d+").Value);
                 }
 
                 loLdcommon.gcErrormessage = "Error : " + err.Message + System.Environment.NewLine
-                    + " Method : " + System.Reflection.MethodBase.GetCurrentMethod().Name + " Line Number = " + LineNumber;
+                    + " Method : " + System.Reflection.MethodBase.GetCurrentMethod().Name + " Line Number = " + lnLineno;
 
                 loLdcommon.WriteToErrorLog(@"exportpledge/create file in folder", err.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, tcErrorfile);
 
