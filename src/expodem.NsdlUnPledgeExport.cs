@@ -51,17 +51,10 @@ namespace exportdemat
 
                 try
                 {
-                    DirectoryInfo loDir = Directory.CreateDirectory(lcExportpath);
+                    Directory.CreateDirectory(lcExportpath);
                 }
                 catch (Exception loError)
                 {
-                    LcErrormessage = String.Empty;
-                    if (System.Text.RegularExpressions.Regex.IsMatch(loError.StackTrace, "Exportdemat") == true)
-                        if (System.Text.RegularExpressions.Regex.Match(loError.StackTrace, "Exportdemat").Index > 0)
-                        {
-                            String lcLinenumber = Convert.ToString(loError.StackTrace.Substring(loError.StackTrace.IndexOf("Exportdemat.", 0) + 6));
-                        }
-
                     loLdcommon.gcErrormessage = "Folder is not present cannot export file: " + lcExportpath + " >>> Contact system administrator";
                     loLdcommon.WriteToErrorLog("expodem.cs", loError.StackTrace, loLdcommon.gcErrormessage, "", "", LcErrormessage);
                     if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
@@ -70,13 +63,10 @@ namespace exportdemat
                     return null;
                 }
 
-                DataTable pldtblfiles;
-                pldtblfiles = new DataTable();
-
                 String pcSql = "Select pathaccessexamp,settlementid,settlementtype,useespinonsdl,revalidateespinformat from firmparameter";
                 pcSql += " Where firmid = '" + tcExchangecode.Replace("'", "''") + "'" + " and finyear = '" + loLdcommon.gcFinancialyear.Replace("'", "''") + "'";
 
-                pldtblfiles = loLdAddon.getExchangeparameter(1, 1, pcSql, "", tcBackend, "Cannot retrieve details from exchange parameters", tcExchangecode, tcExchangeoperation, loLdcommon);
+                DataTable pldtblfiles = loLdAddon.getExchangeparameter(1, 1, pcSql, "", tcBackend, "Cannot retrieve details from exchange parameters", tcExchangecode, tcExchangeoperation, loLdcommon);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -85,12 +75,10 @@ namespace exportdemat
                         loLdcommon.gcConn.Close();
                     return null;
                 }
-                DataTable pldtblcount;
-                pldtblcount = new DataTable();
-                String pcSqlstring = "";
-                pcSqlstring = "Select count(*) as count from securitypledgedetail";
+                DataTable pldtblcount = new DataTable();
+                String pcSqlstring = "Select count(*) as count from securitypledgedetail";
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSqlstring, loLdcommon.gcConn);
-                int mnCount = loLdcommon.moDataadapter.Fill(pldtblcount);
+                loLdcommon.moDataadapter.Fill(pldtblcount);
                 pldtblcount.Columns.Add("filepath", typeof(string));
                 DataTable pldtblexportpledge;
                 pldtblexportpledge = new System.Data.DataTable();
@@ -170,9 +158,9 @@ namespace exportdemat
                     return null;
                 }
 
-                System.Collections.Generic.List<Int64> tnScripserialno = new System.Collections.Generic.List<Int64>();
-                System.Collections.Generic.List<Int64> tnQty = new System.Collections.Generic.List<Int64>();
-                System.Collections.Generic.List<Int64> tnSlipserial = new System.Collections.Generic.List<Int64>();
+                List<Int64> tnScripserialno = new List<Int64>();
+                List<Int64> tnQty = new List<Int64>();
+                List<Int64> tnSlipserial = new List<Int64>();
 
 
                 String pcReturnslipno = String.Empty;
@@ -231,7 +219,7 @@ namespace exportdemat
                     OracleParameter vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                     OracleParameter vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                     OracleParameter vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
-                    int mnResult = loUcmdCn.ExecuteNonQuery();
+                    loUcmdCn.ExecuteNonQuery();
                     loUTran.Commit();
                     loUTran = null;
                     loUcmdCn.Parameters.Clear();
@@ -269,31 +257,30 @@ namespace exportdemat
                     {
                         loSw.WriteLine("SERIAL_NO||INSTAGRT_SERIAL_NO||TRAS_TYPE||USER_DEFINED_NUMBER||USER_DEFINED_DATE");
                     }
-                    Int32 mnInstructionslipno = Convert.ToInt32(pldtblexportpledge.Rows[0]["isInternal"]);
-                    var mcSlipno = Convert.ToString(pldtblexportpledge.Rows[0]["isin"]);
-                    string ccErrormessage = string.Empty;
+                    var mcIsin = Convert.ToString(pldtblexportpledge.Rows[0]["isin"]);
+                    string lcSlipno = string.Empty;
                     Double mnGQty = 0;
                     Int64 mncount = 1;
-                    string lcErrormessage = string.Empty;
+                    string lcQuantity = string.Empty;
                     Double loQty;
                     for (int i = 0; i <= pldtblexportpledge.Rows.Count - 1; i++)
                     {
                         if (Convert.ToInt16(pldtblexportpledge.Rows[i]["strFiller11"]) == 0)
                         {
-                            if (mcSlipno != Convert.ToString(pldtblexportpledge.Rows[i]["isin"]))
+                            if (mcIsin != Convert.ToString(pldtblexportpledge.Rows[i]["isin"]))
                             {
                                 if (tnCommonfileformat == 0)
                                 {
                                     loQty = mnGQty * 1000;
-                                    lcErrormessage = loQty.ToString().Trim();
-                                    lcErrormessage = lcErrormessage.PadLeft(18, '0');
-                                    loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcErrormessage + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcErrormessage);
+                                    lcQuantity = loQty.ToString().Trim();
+                                    lcQuantity = lcQuantity.PadLeft(18, '0');
+                                    loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcQuantity + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcQuantity);
                                 }
 
                                 if (loSw != null)
                                 {
                                     loSw.Close();
-                                    String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                                    loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                                 }
 
                                 dltSlip = new DataTable();
@@ -329,7 +316,7 @@ namespace exportdemat
                                 vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                                 vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                                 vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
-                                mnResult = loUcmdCn.ExecuteNonQuery();
+                                loUcmdCn.ExecuteNonQuery();
                                 loUTran.Commit();
                                 loUTran = null;
                                 loUcmdCn.Parameters.Clear();
@@ -367,8 +354,7 @@ namespace exportdemat
                                 {
                                     loSw.WriteLine("SERIAL_NO||INSTAGRT_SERIAL_NO||TRAS_TYPE||USER_DEFINED_NUMBER||USER_DEFINED_DATE");
                                 }
-                                mnInstructionslipno = Convert.ToInt32(pldtblexportpledge.Rows[i]["isInternal"]);
-                                mcSlipno = Convert.ToString(pldtblexportpledge.Rows[i]["isin"]);
+                                mcIsin = Convert.ToString(pldtblexportpledge.Rows[i]["isin"]);
                                 mncount = 1;
                                 mnGQty = 0;
 
@@ -377,20 +363,20 @@ namespace exportdemat
 
 
                             mcInstslipnochar = Convert.ToString(pldtblfiles.Rows[0]["IEX"]).PadRight(8, ' ');
-                            ccErrormessage = pldtblexportpledge.Rows[i]["slipno"].ToString().Trim().PadLeft(14, '0');
+                            lcSlipno = pldtblexportpledge.Rows[i]["slipno"].ToString().Trim().PadLeft(14, '0');
                             tnSlipserial.Add(Convert.ToInt64(pldtblexportpledge.Rows[i]["Slipserial"]));
 
                             loQty = Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]) * 1000;
-                            lcErrormessage = loQty.ToString().Trim();
-                            lcErrormessage = lcErrormessage.PadLeft(18, '0');
+                            lcQuantity = loQty.ToString().Trim();
+                            lcQuantity = lcQuantity.PadLeft(18, '0');
 
                             if (tnCommonfileformat == 0)
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "TIO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + ccErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + (tnUseAgreementnumber == 0 ? "".PadLeft(35, ' ') : Convert.ToString(pldtblexportpledge.Rows[i]["Internalrefdocno"]).Trim().PadRight(35, ' ')) + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "I" + "".PadRight(398, ' '));
+                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "TIO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcQuantity + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + lcSlipno.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + (tnUseAgreementnumber == 0 ? "".PadLeft(35, ' ') : Convert.ToString(pldtblexportpledge.Rows[i]["Internalrefdocno"]).Trim().PadRight(35, ' ')) + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "I" + "".PadRight(398, ' '));
                             }
                             else
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + ccErrormessage);
+                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + lcSlipno);
                             }
 
 
@@ -403,14 +389,14 @@ namespace exportdemat
                     if (tnCommonfileformat == 0)
                     {
                         loQty = mnGQty * 1000;
-                        lcErrormessage = loQty.ToString().Trim();
-                        lcErrormessage = lcErrormessage.PadLeft(18, '0');
-                        loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcErrormessage + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcErrormessage);
+                        lcQuantity = loQty.ToString().Trim();
+                        lcQuantity = lcQuantity.PadLeft(18, '0');
+                        loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcQuantity + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcQuantity);
                     }
                     if (loSw != null)
                     {
                         loSw.Close();
-                        String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                     }
 
                     loLdcommon.gcErrormessage = "OK";
@@ -474,7 +460,7 @@ namespace exportdemat
                     OracleParameter vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                     OracleParameter vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
 
-                    int mnResult = loUcmdCn.ExecuteNonQuery();
+                    loUcmdCn.ExecuteNonQuery();
                     loUTran.Commit();
                     loUTran = null;
                     loUcmdCn.Parameters.Clear();
@@ -510,31 +496,30 @@ namespace exportdemat
                     {
                         loSw.WriteLine("SERIAL_NO||INSTAGRT_SERIAL_NO||TRAS_TYPE||USER_DEFINED_NUMBER||USER_DEFINED_DATE");
                     }
-                    Int32 mnInstructionslipno = Convert.ToInt32(pldtblexportpledge.Rows[0]["isinternal"]);
-                    var mcSlipno = Convert.ToString(pldtblexportpledge.Rows[0]["isin"]);
-                    var tcErrormessage = string.Empty;
+                    var mcIsin = Convert.ToString(pldtblexportpledge.Rows[0]["isin"]);
+                    var lcSlipno = string.Empty;
                     Double mnGQty = 0;
                     Int64 mncount = 1;
-                    string lcErrormessage = string.Empty;
+                    string lcQuantity = string.Empty;
                     Double loQty;
                     for (int i = 0; i <= pldtblexportpledge.Rows.Count - 1; i++)
                     {
                         if (Convert.ToInt16(pldtblexportpledge.Rows[i]["strFiller11"]) == 1)
                         {
-                            if (mcSlipno != Convert.ToString(pldtblexportpledge.Rows[i]["isin"]))
+                            if (mcIsin != Convert.ToString(pldtblexportpledge.Rows[i]["isin"]))
                             {
                                 if (tnCommonfileformat == 0)
                                 {
                                     loQty = mnGQty * 1000;
-                                    lcErrormessage = loQty.ToString().Trim();
-                                    lcErrormessage = lcErrormessage.PadLeft(18, '0');
-                                    loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcErrormessage + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcErrormessage);
+                                    lcQuantity = loQty.ToString().Trim();
+                                    lcQuantity = lcQuantity.PadLeft(18, '0');
+                                    loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcQuantity + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcQuantity);
                                 }
 
                                 if (loSw != null)
                                 {
                                     loSw.Close();
-                                    String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                                    loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                                 }
 
                                 dltSlip = new DataTable();
@@ -570,7 +555,7 @@ namespace exportdemat
                                 vnSlipbookid = loUcmdCn.Parameters.Add("slipbookid", dltSlip.Rows[0]["slipbookid"]);
                                 vnSlipprefix = loUcmdCn.Parameters.Add("slipprefix", dltSlip.Rows[0]["slipprefix"]);
                                 vnLastslipserial = loUcmdCn.Parameters.Add("lastslipno", dltSlip.Rows[0]["lastslipno"]);
-                                mnResult = loUcmdCn.ExecuteNonQuery();
+                                loUcmdCn.ExecuteNonQuery();
                                 loUTran.Commit();
                                 loUTran = null;
                                 loUcmdCn.Parameters.Clear();
@@ -608,8 +593,7 @@ namespace exportdemat
                                 {
                                     loSw.WriteLine("SERIAL_NO||INSTAGRT_SERIAL_NO||TRAS_TYPE||USER_DEFINED_NUMBER||USER_DEFINED_DATE");
                                 }
-                                mnInstructionslipno = Convert.ToInt32(pldtblexportpledge.Rows[i]["isinternal"]);
-                                mcSlipno = Convert.ToString(pldtblexportpledge.Rows[i]["isin"]);
+                                mcIsin = Convert.ToString(pldtblexportpledge.Rows[i]["isin"]);
                                 mncount = 1;
                                 mnGQty = 0;
 
@@ -618,19 +602,19 @@ namespace exportdemat
                             String mcInstslipnochar;
 
                             mcInstslipnochar = Convert.ToString(pldtblfiles.Rows[0]["IEX"]).PadRight(8, ' ');
-                            tcErrormessage = Convert.ToString(pldtblexportpledge.Rows[i]["slipno"]).Trim().PadLeft(14, '0');
+                            lcSlipno = Convert.ToString(pldtblexportpledge.Rows[i]["slipno"]).Trim().PadLeft(14, '0');
                             tnSlipserial.Add(Convert.ToInt64(pldtblexportpledge.Rows[i]["Slipserial"]));
 
                             loQty = Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]) * 1000;
-                            lcErrormessage = loQty.ToString().Trim();
-                            lcErrormessage = lcErrormessage.PadLeft(18, '0');
+                            lcQuantity = loQty.ToString().Trim();
+                            lcQuantity = lcQuantity.PadLeft(18, '0');
                             if (tnCommonfileformat == 0)
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "PNO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcErrormessage + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + tcErrormessage.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + "".PadLeft(35, ' ') + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "B" + "".PadRight(398, ' '));
+                                loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "PNO" + mncount.ToString().Trim().PadLeft(6, '0') + "L" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]).PadLeft(14, '0') + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Isin"]) + lcQuantity + "O" + "".PadRight(25, ' ') + tdExecutiondate.ToString("ddMMMyyyhhmmss") + "".PadRight(6, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + Convert.ToString(pldtblexportpledge.Rows[i]["Remarks"]).Trim() + "".PadRight(27, ' ') + lcSlipno.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + "".PadLeft(35, ' ') + "T" + "".PadRight(14, ' ') + Convert.ToString(pldtblexportpledge.Rows[i]["Partyid"]).Trim() + "B" + "".PadRight(398, ' '));
                             }
                             else
                             {
-                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + tcErrormessage);
+                                loSw.WriteLine(mnExportFolderno.ToString().PadLeft(8, '0') + "||" + loLdcommon.gcUserid + "||" + mncount.ToString().PadLeft(6, '0') + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trastype"]).Trim() + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["FromdpId"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["Frombenposid"]) + "||" + Convert.ToString(pldtblexportpledge.Rows[i]["trandate"]) + "||" + lcSlipno);
                             }
 
                             mnGQty += Convert.ToDouble(pldtblexportpledge.Rows[i]["Qty"]);
@@ -641,14 +625,14 @@ namespace exportdemat
                     if (tnCommonfileformat == 0)
                     {
                         loQty = mnGQty * 1000;
-                        lcErrormessage = loQty.ToString().Trim();
-                        lcErrormessage = lcErrormessage.PadLeft(18, '0');
-                        loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcErrormessage + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcErrormessage);
+                        lcQuantity = loQty.ToString().Trim();
+                        lcQuantity = lcQuantity.PadLeft(18, '0');
+                        loSw.WriteLine(mnExportFolderno.ToString().Trim().PadLeft(8, '0') + "EOD" + "".PadLeft(36, '0') + "".PadLeft(15, ' ') + "".PadLeft(126, '0') + lcQuantity + "".PadLeft(144, '0') + "".PadRight(90, '0') + "".PadLeft(30, ' ') + lcQuantity);
                     }
                     if (loSw != null)
                     {
                         loSw.Close();
-                        String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                     }
 
                     loLdcommon.gcErrormessage = "OK";
@@ -719,7 +703,7 @@ namespace exportdemat
 
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSqlstring, loLdcommon.gcConn);
-                int mnBalancecount = loLdcommon.moDataadapter.Fill(pldtblresult);
+                loLdcommon.moDataadapter.Fill(pldtblresult);
 
                 mnslipcount = pldtblresult.Rows.Count;
                 mnExportedslipcount = 0;
@@ -772,7 +756,7 @@ namespace exportdemat
                 if (mnslipcount > 0 && loSw != null)
                 {
                     loSw.Close();
-                    String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                    loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                 }
 
                 pldtblresult = new System.Data.DataTable();
@@ -797,7 +781,7 @@ namespace exportdemat
                     pcSqlstring += " and Exportslip.slipserial between " + tnStartserialno.ToString() + " and " + tnEndserialno.ToString() + " ";
                 }
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSqlstring, loLdcommon.gcConn);
-                mnBalancecount = loLdcommon.moDataadapter.Fill(pldtblresult);
+                loLdcommon.moDataadapter.Fill(pldtblresult);
                 mnslipcount = pldtblresult.Rows.Count;
                 mnExportedslipcount = 0;
                 pcSqlstring = string.Empty;
@@ -836,7 +820,7 @@ namespace exportdemat
                 if (mnslipcount > 0 && loSw != null)
                 {
                     loSw.Close();
-                    String mcResult = loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
+                    loLdcommon.setUserImportFilesstat(tdExecutiondate, "", lcFilename, tcExchangecode, "", 0, mnslipcount, mnExportedslipcount, (new FileInfo(lcFilename).Length), System.IO.File.GetLastWriteTime(lcFilename), 0, 0);
                 }
 
                 if (tnScripserialno.Count > 0)
@@ -858,12 +842,12 @@ namespace exportdemat
 
                     loUcmdCn.CommandText = pcSqlstring;
                     loUcmdCn.BindByName = true;
-                    loUcmdCn.ArrayBindCount = System.Convert.ToInt32(tnScripserialno.Count);
+                    loUcmdCn.ArrayBindCount = tnScripserialno.Count;
                     loUcmdCn.Parameters.Clear();
                     loUcmdCn.Parameters.Add(vnslipserial).Value = tnSlipserial.ToArray();
                     loUcmdCn.Parameters.Add(vnscripcd).Value = tnScripserialno.ToArray();
                     loUcmdCn.Parameters.Add(vnQty).Value = tnQty.ToArray();
-                    int mnResult = loUcmdCn.ExecuteNonQuery();
+                    loUcmdCn.ExecuteNonQuery();
 
                     //Update non-NSDL pledge
                     pcSqlstring = "Update securitypledgeinternal";
@@ -877,12 +861,12 @@ namespace exportdemat
                     pcSqlstring += " and securitypledgeinternal.slipserial = :slipserial_1";
 
                     loUcmdCn.CommandText = pcSqlstring;
-                    loUcmdCn.ArrayBindCount = System.Convert.ToInt32(tnScripserialno.Count);
+                    loUcmdCn.ArrayBindCount = tnScripserialno.Count;
                     loUcmdCn.Parameters.Clear();
                     loUcmdCn.Parameters.Add(vnslipserial).Value = tnSlipserial.ToArray();
                     loUcmdCn.Parameters.Add(vnscripcd).Value = tnScripserialno.ToArray();
                     loUcmdCn.Parameters.Add(vnQty).Value = tnQty.ToArray();
-                    mnResult = loUcmdCn.ExecuteNonQuery();
+                    loUcmdCn.ExecuteNonQuery();
 
 
                     vnslipserial.Dispose();
