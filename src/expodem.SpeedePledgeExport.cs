@@ -64,24 +64,12 @@ namespace exportdemat
                 {
                     // CreateDirectory does nothing if the folder already exists. It throws only
                     // when it cannot be created.
-                    DirectoryInfo dinfo = Directory.CreateDirectory(pcImportfolder);
+                    Directory.CreateDirectory(pcImportfolder);
                     Directory.CreateDirectory(pcImportfolder + @"\" + tcExchangecode.Trim());
 
                 }
                 catch (Exception oErr1)
                 {
-                    string pcLineOfcode = string.Empty;
-                    // The line number is taken from the stack trace only when it has a ":line n"
-                    // marker. That marker appears only when debug symbols are present.
-                    if (System.Text.RegularExpressions.Regex.IsMatch(oErr1.StackTrace, @":line (\d)+") == true)
-                    {
-                        Match loMatch = System.Text.RegularExpressions.Regex.Match(oErr1.StackTrace, @":line (\d)+");
-                        if (loMatch.Index > 0)
-                        {
-                            pcLineOfcode = Convert.ToString(oErr1.StackTrace.Substring(oErr1.StackTrace.IndexOf(":line", 0) + 6));
-
-                        }
-                    }
                     loLdcommon.gcErrormessage = "Error creating folder: " + pcImportfolder + System.Environment.NewLine;
                     loLdcommon.WriteToErrorLog("ExportDemat.DB.expodem.SpeedePledgeExport", oErr1.StackTrace, loLdcommon.gcErrormessage, "",
                      "", pcSqlmsg);
@@ -94,8 +82,7 @@ namespace exportdemat
                 }
 
                 System.Data.DataTable dtExchangeParms;
-                string pcSql2 = "";
-                pcSql2 = "select a.teisexch_backend,a.teisexch_typusetyp,a.teisexch_cdsldef,a.teisexch_cdselltype, ";
+                string pcSql2 = "select a.teisexch_backend,a.teisexch_typusetyp,a.teisexch_cdsldef,a.teisexch_cdselltype, ";
                 pcSql2 += " a.teisexch_cdbuydef,a.teisexch_cdbuytype,a.teisexch_iscustodianbroker, ";
                 pcSql2 += " a.teisexch_isownaccred,isustax_iscustodianbroker,b.teisexch_backend as target_backend, ";
                 pcSql2 += " b.teisexch_typusetyp as target_typusetyp, b.teisexch_cdsldef as target_cdsldef, ";
@@ -111,7 +98,6 @@ namespace exportdemat
                 pcSql2 += " and a.teisexch_cdopsn = '" + (tcExchangeoperation ?? "").Replace("'", "''") + "' and a.teisexch_finyear='" + loLdcommon.gcFinancialyear + "' ";
                 pcSql2 +=" and a.teisexch_llkey = b.teisexch_llkey  and a.teisexch_cdexch = b.teisexch_cdexch  and a.TEISEXCH_TARGET_cdopsn = b.teisexch_cdopsn ";
                 pcSql2 +=" and a.TEISEXCH_FINYEAR = b.TEISEXCH_FINYEAR and a.TEISEXCH_CORPACT_SL = b.TEISEXCH_CORPACT_SL ";
-                dtExchangeParms = new System.Data.DataTable();
                 dtExchangeParms = loLdAddon.getExchangeparameter(1, 1, pcSql2, "", tcBackend, "", tcExchangecode, tcExchangeoperation, loLdcommon);
                
                 // getExchangeparameter reports success through gcErrormessage, which must begin
@@ -126,8 +112,6 @@ namespace exportdemat
                     return null;
                 }
                 System.Data.DataTable dtSlipDetails = new System.Data.DataTable();
-                System.Data.DataTable dtExportdata = new System.Data.DataTable();
-                pcSql2 = "";
                 pcSql2 = @"select a.teispledge_dpcode as dpcode,a.teispledge_pldgordropid as pldgordropid,a.TEISPLEDGE_EXECUTIONTIME as executiontime,a.teispledge_qty as qty,";
                 pcSql2 += @"a.teispledge_qtyinaction as qtyinaction,a.teispledge_slipno as slipno,";
                 pcSql2 += @"a.ROWID as ExportRowids ";
@@ -135,7 +119,7 @@ namespace exportdemat
                 // This result is used only for its schema. Rows describing each exported file are
                 // appended to it and returned to the caller.
                 loLdcommon.moDataadapter = new OracleDataAdapter(pcSql2, loLdcommon.gcConn);
-                int Dsrowsexport = loLdcommon.moDataadapter.Fill(dtSlipDetails);
+                loLdcommon.moDataadapter.Fill(dtSlipDetails);
                 dtSlipDetails.Columns.Add("ExportedFile", typeof(string));
                 System.Data.DataTable dtExpsortdatadetail = new System.Data.DataTable();
                 pcSql2 = string.Empty;
@@ -211,17 +195,17 @@ namespace exportdemat
                 // These lists are filled in row order and used as parallel arrays in the status
                 // updates. Slip letter and batch number keep only the values of the last row, and
                 // every header uses them.
-                List<long> laLlkey = new List<long>();
-                List<long> laSlipno = new List<long>();
-                List<long> laRecordno = new List<long>();
+                List<long> laSerialno = new List<long>();
+                List<long> laDpserialno = new List<long>();
+                List<long> laBatchno = new List<long>();
                 List<string> laProductcode = new List<string>();
                 string pcSlipletter = string.Empty;
                 string pcBatchno = string.Empty;
                 int lnCount = 0;
                 foreach (System.Data.DataRow loDr in dtExpsortdatadetail.Rows)
                 {
-                    laLlkey.Add(Convert.ToInt64(loDr["serialno"]));
-                    laSlipno.Add(Convert.ToInt64(loDr["dpserialno"]));
+                    laSerialno.Add(Convert.ToInt64(loDr["serialno"]));
+                    laDpserialno.Add(Convert.ToInt64(loDr["dpserialno"]));
                     laProductcode.Add(Convert.ToString(loDr["productcode"]));
                     lnCount = lnCount + 1;
                     pcSlipletter = Convert.ToString(loDr["slipletter"]);
@@ -271,12 +255,12 @@ namespace exportdemat
 
                     // This first use of the command has no earlier parameters. The rollover paths
                     // clear them before rebinding.
-                    OracleParameter p_executiontime = loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
-                    OracleParameter p_llkey19 = loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
-                    OracleParameter p_exchcode = loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
-                    OracleParameter p_llkey20 = loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
+                    loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
+                    loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
+                    loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
+                    loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
 
-                    int Exec_cmd52 = loCmd.ExecuteNonQuery();
+                    loCmd.ExecuteNonQuery();
                     // The new increment is committed before any file is written. A later failure
                     // in this run leaves that batch number used, and the rollback in the catch
                     // block does not undo it.
@@ -292,7 +276,7 @@ namespace exportdemat
                         {
                             System.IO.File.Delete(filepath2);
                         }
-                        catch (Exception oErr)
+                        catch (Exception)
                         {
                             // A file that cannot be removed leaves only a warning. The writer
                             // below then overwrites it.
@@ -308,8 +292,8 @@ namespace exportdemat
                     loDrexportpath["ExportedFile"] = filepath2;
                     dtSlipDetails.Rows.Add(loDrexportpath);
                     // The header's record count is capped at 5000 because a file never holds more.
-                    int lnSeriesCount = laSlipno.Count;
-                    if (laSlipno.Count > 5000)
+                    int lnSeriesCount = laDpserialno.Count;
+                    if (laDpserialno.Count > 5000)
                     {
                         lnSeriesCount = 5000;
                     }
@@ -339,7 +323,6 @@ namespace exportdemat
                         // rollover.
                         int lnRecordcount = dtExpsortdatadetail.Rows.Count;
                         int lnApprovedCount = 0;
-                        string pcFromClientId = string.Empty;
                         double lnTmpTotQty = 0;
                         int lnFileSrlNo = 1;
                         int lnRollCount = 0;
@@ -388,12 +371,12 @@ namespace exportdemat
                                 // binding again.
                                 loCmd.Parameters?.Clear();
 
-                                OracleParameter p_executiontime2 = loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
-                                OracleParameter p_llkey191 = loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
-                                OracleParameter p_exchcode1 = loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
-                                OracleParameter p_llkey201 = loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
+                                loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
+                                loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
+                                loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
+                                loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
 
-                                int Exec_cmd521 = loCmd.ExecuteNonQuery();
+                                loCmd.ExecuteNonQuery();
                                 loTrans.Commit();
                                 loTrans = null;
                                 loCmd.Parameters?.Clear();
@@ -408,7 +391,7 @@ namespace exportdemat
                                         System.IO.File.Delete(filepath2);
                                     }
                                 }
-                                catch (Exception oErr)
+                                catch (Exception)
                                 {
                                     loLdcommon.gcWarningmessage = "Unable to delete file: " + filepath2;
                                 }
@@ -451,14 +434,13 @@ namespace exportdemat
                                 + "".PadLeft(12, ' '));
                             }
 
-                            string pcCdsl = Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).PadRight(8, ' ');
                             string pcFromClientId2 = dtExpsortdatadetail.Rows[lnSrlno]["broker_client_id"].ToString().Trim();
                             
                             // The previous type is set before writing so the next iteration can
                             // detect a type change.
                             lnPrevEquType = Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]);
                             // One entry is added per exported record, in row order.
-                            laRecordno.Add(lnBatchno);
+                            laBatchno.Add(lnBatchno);
                             lsQty = (Convert.ToDouble(dtExpsortdatadetail.Rows[lnSrlno]["quantity"]) * 1000).ToString().Trim();
                             lsQty = lsQty.PadLeft(15, '0');
                             // The record layout is positional, and unpadded fields such as todpid,
@@ -473,7 +455,7 @@ namespace exportdemat
                             + ((Convert.ToInt32(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]) == 1) ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).PadRight(8, ' ') : "".PadRight(8, ' '))
                             + ((Convert.ToInt16(dtExchangeParms.Rows[0]["target_isownaccred"]) == 0) ? "".PadRight(8, ' ') : Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdselltype"]).Trim().PadRight(8, ' '))
                             + Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["executiontime"]) + (tcExchangeoperation.Trim() == "GDEC" ? "GNPO" : tcExchangeoperation.Trim() == "EDEC" ? "01288" : tcExchangeoperation.Trim() == "TRF" ? "C0017" : tcExchangeoperation.Trim() == "EPLE" ? "01288" : "") + (Convert.ToInt32(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]) == 1 ? ("G") : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["pledgetype"]).Trim().PadLeft(2, '0')) +
-                            (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? Convert.ToString(tcDdpiPoaid).Trim().PadLeft(8, ' ') : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["productcode"]).Trim().PadLeft(8, ' ')) +
+                            (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? tcDdpiPoaid.Trim().PadLeft(8, ' ') : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["productcode"]).Trim().PadLeft(8, ' ')) +
                             "".PadLeft(12, ' ') +
                             "" +
                             (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? ("00000000") : ("")) +
@@ -498,7 +480,7 @@ namespace exportdemat
                         if (loFile != null)
                         {
                             loFile.Close();
-                            loLdcommon.setUserImportFilesstat(tdExecutiondate, "EXPORT", filepath2, tcExchangecode, "", 0, Convert.ToInt64(lnRecordcount), Convert.ToInt64(lnApprovedCount), new System.IO.FileInfo(filepath2).Length, System.IO.File.GetLastWriteTime(filepath2), 0, 0);
+                            loLdcommon.setUserImportFilesstat(tdExecutiondate, "EXPORT", filepath2, tcExchangecode, "", 0, lnRecordcount, lnApprovedCount, new System.IO.FileInfo(filepath2).Length, System.IO.File.GetLastWriteTime(filepath2), 0, 0);
                         }
                     }
                     else
@@ -512,7 +494,6 @@ namespace exportdemat
                         // approved count above, it is not reset on rollover.
                         int lnRecordcount = dtExpsortdatadetail.Rows.Count;
                         int lnRecordcount2 = 0;
-                        string pcFromClientId = string.Empty;
                         string lsQty = string.Empty;
                         int lnFileSrlno = 1;
                         int lnRollCount = 0;
@@ -552,7 +533,7 @@ namespace exportdemat
                                         System.IO.File.Delete(filepath2);
                                     }
                                 }
-                                catch (Exception oErr)
+                                catch (Exception)
                                 {
                                     loLdcommon.gcWarningmessage = "Unable to delete file: " + filepath2;
                                 }
@@ -591,12 +572,12 @@ namespace exportdemat
                                 loCmd.CommandText += " and teissera_llkey = :c and teissera_cdexch = :d ";
                                 loCmd.Parameters?.Clear();
 
-                                OracleParameter p_executiontime1 = loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
-                                OracleParameter p_llkey192 = loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
-                                OracleParameter p_exchcode2 = loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
-                                OracleParameter p_llkey202 = loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
+                                loCmd.Parameters.Add(":a", Convert.ToInt32(dtSlipBook.Rows[0]["teisslbk_noincrease"]));
+                                loCmd.Parameters.Add(":b", loLdcommon.gcFirmnumber);
+                                loCmd.Parameters.Add(":c", dtSlipBook.Rows[0]["teisslbk_llkey"]);
+                                loCmd.Parameters.Add(":d", dtSlipBook.Rows[0]["teisslbk_cdexchcoll"]);
 
-                                int Exec_cmd521 = loCmd.ExecuteNonQuery();
+                                loCmd.ExecuteNonQuery();
                                 loTrans.Commit();
                                 loTrans = null;
                                
@@ -607,9 +588,8 @@ namespace exportdemat
                                 DateTime.Now.ToString("ddMMyyyy") + loLdcommon.gcUserid.Trim().PadRight(8, ' ').Substring(0, 8) + (Convert.ToInt16(loDr["equtype"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8, ' ') : (Convert.ToInt16(dtExchangeParms.Rows[0]["teisexch_typusetyp"]) == 1 ? Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).Trim().PadRight(8, ' ') : Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdselltype"]).Trim().PadRight(8, ' '))) + "".PadLeft(2, ' '));
 
                             }
-                            string pcCdsl = Convert.ToString(dtExchangeParms.Rows[0]["teisexch_cdsldef"]).PadRight(8, ' ');
                             string pcFromClientId2 = dtExpsortdatadetail.Rows[lnSrlno]["broker_client_id"].ToString().Trim();
-                            laRecordno.Add(lnBatchno);
+                            laBatchno.Add(lnBatchno);
                             lnPrevEquType = Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]);
                             lsQty = (Convert.ToDouble(dtExpsortdatadetail.Rows[lnSrlno]["quantity"]) * 1000).ToString().Trim();
                             lsQty = lsQty.PadLeft(18, '0');
@@ -626,9 +606,9 @@ namespace exportdemat
                                             "".PadLeft(2, ' ') + "".PadLeft(8, ' ') + "".PadRight(17, ' ') +
                                             pcFromClientId2.PadRight(35, ' ') + "".PadLeft(50, ' ') + "".PadLeft(50, ' ') + "".PadLeft(35, ' ') + "TW" + "".PadLeft(16, ' ') +
                                             (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["productcategory"]) == "EQT" ? ("".PadRight(8, ' ')) : (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["todpid"]).Trim())) +
-                                            (Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]) == 0 || laRecordno.Count != 1 ? ((Convert.ToString(dtExchangeParms.Rows[0]["target_cdsldef"]) == "IN300480" && (Convert.ToInt16(dtExchangeParms.Rows[0]["target_isownaccred"]) == 1) ? ("01288"):"11593")) : "11593") +
+                                            (Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]) == 0 || laBatchno.Count != 1 ? ((Convert.ToString(dtExchangeParms.Rows[0]["target_cdsldef"]) == "IN300480" && (Convert.ToInt16(dtExchangeParms.Rows[0]["target_isownaccred"]) == 1) ? ("01288"):"11593")) : "11593") +
                                             (tcExchangeoperation.Trim() == "GDEC" ? "GNPO" : tcExchangeoperation.Trim() == "EDEC" ? "01288" : tcExchangeoperation.Trim() == "TRF" ? "C0017" : tcExchangeoperation.Trim() == "EPLE" ? "01288" : "") + (Convert.ToInt16(dtExpsortdatadetail.Rows[lnSrlno]["equtype"]) == 1 ? "01288" : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["pledgetype"]).Trim().PadLeft(2, '0')) +
-                                            (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? Convert.ToString(tcDdpiPoaid).Trim().PadLeft(8, ' ') : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["productcode"]).Trim().PadLeft(8, ' ')) +
+                                            (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? tcDdpiPoaid.Trim().PadLeft(8, ' ') : Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["productcode"]).Trim().PadLeft(8, ' ')) +
                                             "".PadRight(16, ' ') + "9".PadRight(24, ' ') + (Convert.ToString(dtExpsortdatadetail.Rows[lnSrlno]["teispledge_exchoperation"]) == "PPRI" ? ("00000000") : ("")) + "".PadRight(338, ' '));
                             
                             lnFileSrlno = lnFileSrlno + 1;
@@ -658,15 +638,16 @@ namespace exportdemat
                     loLdcommon.gcErrormessage = "OK";
                 }
 
-                if (laLlkey.Count > 0)
+                if (laSerialno.Count > 0)
                 {
                     // Both status updates share one transaction, so an exported record either gets
                     // both changes or neither.
                     loTrans = loLdcommon.gcConn.BeginTransaction();
                     loCmd.Transaction = loTrans;
-                    OracleParameter p_executiondate = new OracleParameter(":pc1", OracleDbType.NChar);
-                    OracleParameter p_dpserialno = new OracleParameter(":pc2", OracleDbType.NChar);
-                    OracleParameter p_agreementnumber = new OracleParameter(":pc3", OracleDbType.NChar);
+                    OracleParameter p_serialno = new OracleParameter(":pc2", OracleDbType.NChar);
+                    OracleParameter p_dpserialno = new OracleParameter(":pc3", OracleDbType.NChar);
+                    OracleParameter p_productcode = new OracleParameter(":pc1", OracleDbType.NChar);
+
                     // The first pass marks records as processed (txn_status 3) and clears the
                     // error codes.
                     string pcsql = @"update demat_pledgor_info set txn_status = 3,exception_flag='U',error_code1=0,error_code2=0,error_code3=0,error_code4=0,error_code5=0,error_code6=0,";
@@ -679,12 +660,12 @@ namespace exportdemat
                     loCmd.CommandText = pcsql;
                     // With array binding, the statement runs once per array element, pairing :pc1,
                     // :pc2 and :pc3 by index. All three arrays must have the same length as
-                    // laLlkey and be in the same row order.
-                    loCmd.ArrayBindCount = Convert.ToInt32(laLlkey.Count);
+                    // laSerialno and be in the same row order.
+                    loCmd.ArrayBindCount = laSerialno.Count;
                     loCmd.Parameters?.Clear();
-                    loCmd.Parameters.Add(p_agreementnumber).Value = laProductcode.ToArray();
-                    loCmd.Parameters.Add(p_executiondate).Value = laLlkey.ToArray();
-                    loCmd.Parameters.Add(p_dpserialno).Value = laSlipno.ToArray();
+                    loCmd.Parameters.Add(p_productcode).Value = laProductcode.ToArray();
+                    loCmd.Parameters.Add(p_serialno).Value = laSerialno.ToArray();
+                    loCmd.Parameters.Add(p_dpserialno).Value = laDpserialno.ToArray();
 
                     loCmd.ExecuteNonQuery();
 
@@ -698,22 +679,22 @@ namespace exportdemat
                     pcsql += @"and serialno = :pc2 ";
                     pcsql += @"and dpserialno = :pc3 ";
                     loCmd.CommandText = pcsql;
-                    loCmd.ArrayBindCount = Convert.ToInt32(laLlkey.Count);
+                    loCmd.ArrayBindCount = laSerialno.Count;
                     loCmd.Parameters?.Clear();
-                    loCmd.Parameters.Add(p_agreementnumber).Value = laProductcode.ToArray();
-                    loCmd.Parameters.Add(p_executiondate).Value = laLlkey.ToArray();
-                    loCmd.Parameters.Add(p_dpserialno).Value = laSlipno.ToArray();
+                    loCmd.Parameters.Add(p_productcode).Value = laProductcode.ToArray();
+                    loCmd.Parameters.Add(p_serialno).Value = laSerialno.ToArray();
+                    loCmd.Parameters.Add(p_dpserialno).Value = laDpserialno.ToArray();
 
-                    int aaa = loCmd.ExecuteNonQuery();
+                    loCmd.ExecuteNonQuery();
 
                     // Parameters are disposed only after both updates, because the second pass
                     // reuses the same objects.
-                    p_executiondate?.Dispose();
+                    p_serialno?.Dispose();
                     p_dpserialno?.Dispose();
-                    p_agreementnumber?.Dispose();
-                    p_executiondate = null;
+                    p_productcode?.Dispose();
+                    p_serialno = null;
                     p_dpserialno = null;
-                    p_agreementnumber = null;
+                    p_productcode = null;
 
 
                 }
@@ -738,12 +719,12 @@ namespace exportdemat
                 loCmd = null;
                 loTrans?.Dispose();
                 loTrans = null;
-                laLlkey?.Clear();
-                laLlkey = null;
-                laSlipno?.Clear();
-                laSlipno = null;
-                laRecordno?.Clear();
-                laRecordno = null;
+                laSerialno?.Clear();
+                laSerialno = null;
+                laDpserialno?.Clear();
+                laDpserialno = null;
+                laBatchno?.Clear();
+                laBatchno = null;
             
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
