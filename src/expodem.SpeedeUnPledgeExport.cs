@@ -66,18 +66,11 @@ namespace exportdemat
                 {
                     // CreateDirectory does nothing if the folder already exists. It throws only
                     // for a bad path or missing rights.
-                    DirectoryInfo info = Directory.CreateDirectory(lcFilepath);
+                    Directory.CreateDirectory(lcFilepath);
                 }
                 catch (System.Exception loexecp)
                 {
                     String lcTagline = String.Empty;
-                    if (Regex.IsMatch(loexecp.StackTrace, "Row:(\\d+)"))
-                    {
-                        if (Regex.Match(loexecp.StackTrace, "Row:(\\d+)").Index > 0)
-                        {
-                            String lcRow = Convert.ToString(loexecp.StackTrace.Substring(loexecp.StackTrace.IndexOf("Row:", 0) + 6));
-                        }
-                    }
                     loLdcommon.gcErrormessage = "Create directory for this path " + lcFilepath + " in issue ";
                     loLdcommon.WriteToErrorLog("speebuyexport.cs", loexecp.StackTrace, loLdcommon.gcErrormessage, lcTagline, "", lcSqlStatement);
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -217,12 +210,12 @@ namespace exportdemat
                     oCmd.CommandText += "financialyear = :financialyear and exchangecode = :exchangecode and ";
                     oCmd.CommandText += "transtype = :transtype and segmenttype = :segmenttype";
                     oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
-                    OracleParameter ltfirmnumber1 = oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-                    OracleParameter ltfinancialyear1 = oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
-                    OracleParameter ltsegmenttype1 = oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
-                    OracleParameter lttranstype1 = oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
+                    oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+                    oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
+                    oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
+                    oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
                     oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
-                    Int32 lnRowafft = oCmd.ExecuteNonQuery();
+                    oCmd.ExecuteNonQuery();
                     dataTrans.Commit();
                     dataTrans = null;
                     // GetRandomFileName makes every upload file name unique, so two runs never
@@ -282,7 +275,7 @@ namespace exportdemat
                                     // Records file statistics for the file just closed. Size and
                                     // write time are read after Close, so the buffered data is
                                     // already on disk.
-                                    String lmstat = loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP" + "." + "scm" + ".", lcfilename, tcExchangecode,
+                                    loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP" + "." + "scm" + ".", lcfilename, tcExchangecode,
                                         "", 0, lnTotalrows, lnNoofrecnsdl, (new FileInfo(lcfilename)).Length, File.GetLastWriteTime(lcfilename), 0, 0);
                                 }
 
@@ -316,13 +309,13 @@ namespace exportdemat
                                 // Parameters are cleared before being added again. Adding a name
                                 // that is already there would leave two parameters on the command.
                                 oCmd.Parameters.Clear();
-                                ltfirmnumber1 = oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
-                                ltsegmenttype1 = oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-                                ltfinancialyear1 = oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
+                                oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
+                                oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+                                oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
                                 oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
-                                lttranstype1 = oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
+                                oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
                                 oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
-                                lnRowafft = oCmd.ExecuteNonQuery();
+                                oCmd.ExecuteNonQuery();
                                 dataTrans.Commit();
                                 dataTrans = null;
                                 lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[i]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
@@ -447,13 +440,13 @@ namespace exportdemat
                     // The parameters from the first block are still on the command when this block
                     // runs, so they must be cleared before being added again.
                     oCmd.Parameters.Clear();
-                    OracleParameter ltfirmnumber1 = oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
-                    OracleParameter ltsegmenttype1 = oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-                    OracleParameter ltfinancialyear1 = oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
-                    ltsegmenttype1 = oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
+                    oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
+                    oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+                    oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
+                    oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
                     oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
-                    OracleParameter ltsegment1 = oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
-                    Int32 lnRowafft = oCmd.ExecuteNonQuery();
+                    oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
+                    oCmd.ExecuteNonQuery();
                     dataTrans.Commit();
                     dataTrans = null;
                     oCmd.Parameters.Clear();
@@ -530,12 +523,12 @@ namespace exportdemat
                                 oCmd.CommandText += "transtype = :transtype and segmenttype = :segmenttype";
                                 oCmd.Parameters.Clear();
                                 oCmd.Parameters.Add(":nextno", Convert.ToInt32(tbltempslipbook.Rows[0]["nextno"]));
-                                ltsegmenttype1 = oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-                                ltfinancialyear1 = oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
+                                oCmd.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+                                oCmd.Parameters.Add(":financialyear", tbltempslipbook.Rows[0]["financialyear"]);
                                 oCmd.Parameters.Add(":exchangecode", tbltempslipbook.Rows[0]["exchangecode"]);
                                 oCmd.Parameters.Add(":transtype", tbltempslipbook.Rows[0]["transtype"]);
-                                ltsegment1 = oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
-                                lnRowafft = oCmd.ExecuteNonQuery();
+                                oCmd.Parameters.Add(":segmenttype", tbltempslipbook.Rows[0]["segmenttype"]);
+                                oCmd.ExecuteNonQuery();
                                 dataTrans.Commit();
                                 dataTrans = null;
                                 lcfilename = lcFilepath + "DEMATEXP_" + tcExchangecode.Trim() + (Convert.ToInt16(tblFindata.Rows[i]["receipt_isin"]) == 0 ? "BU" : "DO") + "_" + System.IO.Path.GetRandomFileName() + "_.scm";
@@ -585,7 +578,7 @@ namespace exportdemat
                     if (lcfile != null)
                     {
                         lcfile.Close();
-                        String lmstat = loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP" + "." + "scm" + ".", lcfilename, tcExchangecode,
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP" + "." + "scm" + ".", lcfilename, tcExchangecode,
                             "", 0, lnTotalrows, lnNoofrecnsdl, (new FileInfo(lcfilename)).Length, File.GetLastWriteTime(lcfilename), 0, 0);
                     }
                     tbltempslipbook = null;
@@ -611,7 +604,7 @@ namespace exportdemat
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":firmnumber", Convert.ToString(loLdcommon.gcFirmnumber));
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":pledgorpid", Convert.ToString(tcPledgordpid));
-                Int32 lnReturn = loLdcommon.moDataadapter.Fill(tblLeisdata);
+                loLdcommon.moDataadapter.Fill(tblLeisdata);
                 lnTotalrows = tblLeisdata.Rows.Count;
                 lnNoofrecnsdl = 0;
                 String lcTargetdpid = String.Empty;
@@ -624,7 +617,7 @@ namespace exportdemat
                         if (!String.IsNullOrEmpty(lcTargetdpid))
                         {
                             lcfile.Close();
-                            String lmstat = loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP_LEIS" + "." + "scm" + ".", lcfilename, tcExchangecode,
+                            loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP_LEIS" + "." + "scm" + ".", lcfilename, tcExchangecode,
                             "", 0, lnTotalrows, lnNoofrecnsdl, (new FileInfo(lcfilename)).Length, File.GetLastWriteTime(lcfilename), 0, 0);
                         }
                         lcTargetdpid = Convert.ToString(tblLeisdata.Rows[i]["targetdpid"]);
@@ -694,7 +687,7 @@ namespace exportdemat
                     if (lcfile != null)
                     {
                         lcfile.Close();
-                        String lmstat = loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP_LEIS" + "." + "scm" + ".", lcfilename, tcExchangecode,
+                        loLdcommon.setUserImportFilesstat(tdExecutiondate, "." + "DEMATEXP_LEIS" + "." + "scm" + ".", lcfilename, tcExchangecode,
                         "", 0, lnTotalrows, lnNoofrecnsdl, (new FileInfo(lcfilename)).Length, File.GetLastWriteTime(lcfilename), 0, 0);
                     }
                 }
@@ -713,7 +706,7 @@ namespace exportdemat
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":firmnumber", Convert.ToString(loLdcommon.gcFirmnumber));
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(":pledgorpid", Convert.ToString(tcPledgordpid));
-                lnReturn = loLdcommon.moDataadapter.Fill(tblLeisdata);
+                loLdcommon.moDataadapter.Fill(tblLeisdata);
                 lnTotalrows = tblLeisdata.Rows.Count;
                 lnNoofrecnsdl = 0;
                 lcTargetdpid = String.Empty;
@@ -814,7 +807,7 @@ namespace exportdemat
                     oCmd.Parameters.Add(ltfirmnumber).Value = lcFirmnumbers;
                     oCmd.Parameters.Add(ltrrowsno).Value = lnRows.ToArray();
                     oCmd.Parameters.Add(ltreqserialno).Value = lnSerialno.ToArray();
-                    Int32 lnAffectedRow = oCmd.ExecuteNonQuery();
+                    oCmd.ExecuteNonQuery();
                     lcSqlStatement = "";
                     lcSqlStatement += "update  exchspeedepm set  exportfileno = :exportfileno ";
                     lcSqlStatement += " , exportdate = sysdate ";
@@ -833,7 +826,7 @@ namespace exportdemat
                     oCmd.Parameters.Add(ltfirmnumber).Value = lcFirmnumbers;
                     oCmd.Parameters.Add(ltrrowsno).Value = lnRows.ToArray();
                     oCmd.Parameters.Add(ltreqserialno).Value = lnSerialno.ToArray();
-                    lnAffectedRow = oCmd.ExecuteNonQuery();
+                    oCmd.ExecuteNonQuery();
                     oCmd.Parameters.Clear();
                     ltrrowsno.Dispose();
                     ltreqserialno.Dispose();
@@ -904,7 +897,7 @@ namespace exportdemat
                 loLdcommon.WriteToErrorLog("speebuyexport.cs", loexecp.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSqlStatement);
                 // Only the newest transaction is rolled back. Slip-book numbers that were already
                 // committed stay used, and files already written stay on disk.
-                if ((object)dataTrans != null)
+                if (dataTrans != null)
                 {
                     dataTrans.Rollback();
                 }
